@@ -1,0 +1,20 @@
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Portal_2D.Levels;
+
+namespace Portal_2D.Objects
+{
+    public class Block : MoveableObject
+    {
+        public override void Update(GameTime gameTime)
+        {
+            base.Update(gameTime);
+        }
+        public override void Draw(GameTime gameTime)
+        {
+            Matrix world = DrawTransform;
+			Renderer.DrawModel(base.Game.Content.Load<Model>("Block"), this.FallModifier() * world);
+			base.Draw(gameTime);
+        }
+    }
+}
