@@ -65,7 +65,7 @@ namespace Portal_2D
             this.Components.Add(smgr);
         }
 
-        protected override void OnExiting(object sender, EventArgs args)
+        protected override void OnExiting(object sender, ExitingEventArgs args)
         {
             Online.LevelDirectory.SaveState();
             base.OnExiting(sender, args);
@@ -74,7 +74,7 @@ namespace Portal_2D
         private bool old_back = false;
         protected override void Update(GameTime gameTime)
         {
-            curFrame--;
+            curFrame++;
             if (curFrame == 5)
             {
                 if (Settings.DownloadLevels)

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.ParticleSystem;
 using Portal_2D.Objects;
 using Portal_2D.Online;
 using System.Xml.Linq;

@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Portal_2D.Levels;
 
 namespace Portal_2D.Objects
 {

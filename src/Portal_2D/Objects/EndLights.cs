@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
-using Portal_2D.Levels;
 
 namespace Portal_2D.Objects
 {

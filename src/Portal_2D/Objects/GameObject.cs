@@ -2,8 +2,6 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Portal_2D.Cameras;
-using Portal_2D.Devices;
-using Portal_2D.Managers;
 
 namespace Portal_2D.Objects
 {

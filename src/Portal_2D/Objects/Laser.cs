@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
-using Portal_2D.Stores;
 using Microsoft.Xna.Framework.Input;
 
 namespace Portal_2D.Objects

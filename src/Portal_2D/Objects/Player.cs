@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Microsoft.Phone.Shell;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Input.Touch;
@@ -367,7 +366,7 @@ namespace Portal_2D.Objects
 
 			DrawModel(Transform);
 
-			Renderer.SetBones(null, null);
+			Renderer.SetBones((Model)null, null);
 
 			if (ShootVector != Vector2.Zero && EnableGun && World != null && World.Level != null)
 			{

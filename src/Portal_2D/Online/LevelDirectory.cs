@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO.IsolatedStorage;
 using System.IO;
+using Microsoft.Xna.Framework;
 using System.Linq;
 using System.Xml.Linq;
 using System.Xml;

@@ -233,11 +233,11 @@ namespace Portal_2D.States
                     var gesture = new Gesture();
                     if (element.Gestures == null)
                         element.Gestures = new List<Gesture>();
-                    // A Starting touch fires both OnClick and OnHold, so hold actions also run on
+                    // A Pressing touch fires both OnClick and OnHold, so hold actions also run on
                     // the first frame of a touch.
                     gesture.Perform += performance =>
                     {
-                        if (performance.Touches[0].TouchState == Performance.TouchState.Starting)
+                        if (performance.Touches[0].TouchState == Performance.TouchState.Pressing)
                         {
                             if (element.OnClick != null)
                                 element.OnClick.Fire(GameInterface);
@@ -248,7 +248,7 @@ namespace Portal_2D.States
                                 element.OnRelease.Fire(GameInterface);
                         }
                         if ((performance.Touches[0].TouchState == Performance.TouchState.Holding) ||
-                            (performance.Touches[0].TouchState == Performance.TouchState.Starting))
+                            (performance.Touches[0].TouchState == Performance.TouchState.Pressing))
                         {
                             if (element.OnHold != null)
                                 element.OnHold.Fire(GameInterface);

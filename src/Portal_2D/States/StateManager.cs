@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input.Touch;
 
-using Portal_2D.Components;
 using Portal_2D.Buffers;
 
 namespace Portal_2D.States

@@ -337,7 +337,7 @@ namespace Microsoft.Xna.Framework
                 verticies[i++].Position = -vOrt * size + pos;
 
                 verticies[i].Color = colour;
-                verticies[i++].Position = +vOrt * size + pos;
+                verticies[i++].Position = vOrt * size + pos;
 
                 last = pos;
             }

@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework;
-using Portal_2D.Level;
 
 namespace Microsoft.Xna.Framework
 {

@@ -603,30 +603,6 @@ namespace Microsoft.Xna.Framework
         }
 
         /// <summary>
-        /// Draws the frequency waveform of currently playing music
-        /// </summary>
-        public static void DrawVis()
-        {
-            // Data is refreshed only while music plays. Otherwise the last captured frame is drawn
-            // again.
-            if (MediaPlayer.State == MediaState.Playing)
-            {
-                MediaPlayer.GetVisualizationData(visData);
-            }
-            spriteBatch.Begin();
-            float width = 300f;
-            // Draws 256 rows, one pixel each. A frequency value f in 0..1 maps to x = (f - 1) *
-            // 300 + 1, so f = 1 sits at x = 1 and lower values move off the left edge. A sample
-            // value s in -1..1 maps to x = 225 + 75 * s.
-            for (int i = 0, l = 256; i < l; i++)
-            {
-                spriteBatch.Draw(WhiteTexture, new Vector2((float)((-1 + visData.Frequencies[i]) * width + 1), i), Color.White);
-                spriteBatch.Draw(WhiteTexture, new Vector2((float)(visData.Samples[i] * width / 4 + width * 3 / 4), i), Color.White);
-            }
-            spriteBatch.End();
-        }
-
-        /// <summary>
         /// Camera/View matrix on which all further renders will be performed. PUSH/POP matrices to alter over a few renders.
         /// </summary>
         public static Matrix View
@@ -986,7 +962,6 @@ namespace Microsoft.Xna.Framework
         private static BoundingFrustum frustum = new BoundingFrustum(Matrix.Identity);
         private static bool frustumDirty = false;
 
-        private static VisualizationData visData = new VisualizationData();
         private static List<Matrix> worlds = new List<Matrix>();
         public static int Frame = 0;
 

@@ -50,6 +50,15 @@ namespace Microsoft.Xna.Framework
             if (pnt.Y >= max_y) max_y = pnt.Y + 1;
             return new Rectangle((int)min_x, (int)min_y, (int)max_x - (int)min_x, (int)max_y - (int)min_y);
         }
+        public static Point Add(this Point a, Point b)
+        {
+            return new Point(a.X + b.X, a.Y + b.Y);
+        }
+        public static Rectangle InlineInflate(this Rectangle rect, int horizontal, int vertical)
+        {
+            rect.Inflate(horizontal, vertical);
+            return rect;
+        }
         public static Vector2 XY(this Vector3 vec)
         {
             return new Vector2(vec.X, vec.Y);

@@ -2,7 +2,6 @@ using Microsoft.Xna.Framework.Input;
 using System.Xml.Serialization;
 using Portal_2D.States.GUI.Events;
 using Portal_2D.States.GUI.Actions;
-using Portal_2D.Util;
 
 namespace Portal_2D.States.GUI
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Xml.Serialization;
 using Microsoft.Xna.Framework;
-using Action = Microsoft.Xna.Framework.Action;
+using Action = Portal_2D.States.GUI.Actions.Action;
 
 namespace Portal_2D.States.GUI.Actions;
 

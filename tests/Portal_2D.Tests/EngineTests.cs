@@ -1,0 +1,73 @@
+using System;
+using System.Runtime.Loader;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.ParticleSystem;
+using Portal_2D.Online;
+using Xunit;
+
+namespace Portal_2D.Tests
+{
+    public class EngineTests
+    {
+        static GameTime Seconds(float seconds)
+        {
+            return new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(seconds));
+        }
+
+        [Fact]
+        public void ParticlesAgeOutAfterTheirDuration()
+        {
+            ParticleSystem system = new ParticleSystem(TestGame.Game) { Duration = 1 };
+            system.AddInstance(Vector3.Zero);
+            system.Update(Seconds(0.5f));
+            ParticleRef moving = system.AddInstance(Vector3.One, Vector3.Up, 0, 1);
+            moving.Colour = Color.Red;
+            system.Update(Seconds(0.4f));
+            Assert.Equal(2, system.ParticleCount);
+            system.Update(Seconds(0.2f));
+            Assert.Equal(1, system.ParticleCount);
+            system.Update(Seconds(0.5f));
+            Assert.Equal(0, system.ParticleCount);
+            system.Unload();
+        }
+
+        [Fact]
+        public void LevelDirectoryCacheReadsBackWhatItSaved()
+        {
+            LevelDirectory.PopularLevels.Clear();
+            LevelDirectory.MyLevels.Clear();
+            LevelDirectory.NewestLevels.Clear();
+            LevelDirectory.AuthorEntry author = LevelDirectory.GetAuthor(7);
+            author.Name = "maker";
+            LevelDirectory.LocalAuthor = author;
+            LevelDirectory.LevelEntry level = LevelDirectory.GetLevel(3);
+            level.Name = "Pits";
+            level.Data = "<level />";
+            level.Author = author;
+            LevelDirectory.PopularLevels.Add(level);
+            LevelDirectory.MyLevels.Add(level);
+            LevelDirectory.GetLevel(4).Name = null;
+            LevelDirectory.NewestLevels.Add(LevelDirectory.GetLevel(4));
+            LevelDirectory.SaveState();
+
+            // The next start: a fresh copy of the game's code reads the cache in its static constructor
+            AssemblyLoadContext nextStart = new AssemblyLoadContext("next start", true);
+            Type directory = nextStart.LoadFromAssemblyPath(typeof(LevelDirectory).Assembly.Location).GetType(typeof(LevelDirectory).FullName);
+            dynamic popular = directory.GetField("PopularLevels").GetValue(null);
+            dynamic mine = directory.GetField("MyLevels").GetValue(null);
+            dynamic newest = directory.GetField("NewestLevels").GetValue(null);
+            dynamic localAuthor = directory.GetField("LocalAuthor").GetValue(null);
+
+            Assert.Equal("maker", (string)localAuthor.Name);
+            Assert.Equal(1, (int)popular.Count);
+            Assert.Equal(3, (int)popular[0].Id);
+            Assert.Equal("Pits", (string)popular[0].Name);
+            Assert.Equal("<level />", (string)popular[0].Data);
+            Assert.Same(localAuthor, popular[0].Author);
+            Assert.Equal(1, (int)mine.Count);
+            Assert.Same(popular[0], mine[0]);
+            Assert.Null((string)newest[0].Name);
+            nextStart.Unload();
+        }
+    }
+}
