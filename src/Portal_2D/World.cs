@@ -545,7 +545,7 @@ namespace Portal_2D
             if (!bilboardChains.ContainsKey(systemFile))
             {
                 var system = new BilboardChainSystem(Game);
-                var document = XDocument.Load("Content\\" + systemFile + ".xml");
+                var document = XDocument.Load(TitleContainer.OpenStream("Content\\" + systemFile + ".xml"));
                 var systemRoot = document.Element("system");
                 var duration = systemRoot.Attribute("duration");
                 var width = systemRoot.Attribute("width");
@@ -587,7 +587,7 @@ namespace Portal_2D
             if (!particleSystems.ContainsKey(systemFile))
             {
                 var system = new ParticleSystem(Game);
-                var document = XDocument.Load("Content\\" + systemFile + ".xml");
+                var document = XDocument.Load(TitleContainer.OpenStream("Content\\" + systemFile + ".xml"));
                 var systemRoot = document.Element("system");
                 var duration = systemRoot.Attribute("duration");
                 var size = systemRoot.Attribute("size");

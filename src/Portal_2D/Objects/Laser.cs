@@ -38,7 +38,7 @@ namespace Portal_2D.Objects
         {
             base.Load(world);
 
-            laserChain = World.GetBilboardChainSystem("Particles/laser").NewChain();
+            laserChain = World.GetBilboardChainSystem("Particles/Laser").NewChain();
             laserChain.AddNode(Transform.Translation, Vector3.Zero, 1);
             laserChain.AddNode(Transform.Translation + Transform.Forward * .2f, Vector3.Zero, 1);
             laserChain.AddNode(Transform.Translation + Transform.Forward * 10, Vector3.Zero, 1);
