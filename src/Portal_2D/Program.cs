@@ -1,5 +1,3 @@
-using Microsoft.Xna.Framework.Input.Touch;
-
 namespace Portal_2D
 {
     static class Program
@@ -7,11 +5,7 @@ namespace Portal_2D
         static void Main(string[] args)
         {
             using (Game1 game = new Game1())
-            {
-                // The phone's touch comes from the mouse on the desktop
-                TouchPanel.EnableMouseTouchPoint = true;
                 game.Run();
-            }
         }
     }
 }

@@ -88,7 +88,7 @@ namespace Portal_2D
 
         public void AddObject(GameObject obj)
         {
-            if (obj is Player)
+            if (obj is Player && !(obj is Zombie))
                 Player = obj as Player;
 
             if (obj is Portal)

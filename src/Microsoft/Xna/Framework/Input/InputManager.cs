@@ -62,6 +62,18 @@ namespace Microsoft.Xna.Framework.Input
                 ReceiveTouch(touches[i]);
             }
 
+            // The mouse is one more touch on the desktop
+            MouseState mouse = Mouse.GetState();
+            if (mouse.LeftButton == ButtonState.Pressed || oldMouse.State != TouchLocationState.Released)
+            {
+                TouchLocationState state = mouse.LeftButton == ButtonState.Released ? TouchLocationState.Released :
+                    oldMouse.State == TouchLocationState.Released ? TouchLocationState.Pressed : TouchLocationState.Moved;
+                // Each press is a new touch, as on the phone's screen
+                int id = state == TouchLocationState.Pressed ? oldMouse.Id - 1 : oldMouse.Id;
+                oldMouse = new TouchLocation(id, state, new Vector2(mouse.X, mouse.Y));
+                ReceiveTouch(oldMouse);
+            }
+
             for (int i = 0; i < performances.Count; i++)
             {
                 performances[i].LastFrameDeltaTime = gameTime.ElapsedSeconds();
