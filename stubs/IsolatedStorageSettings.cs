@@ -1,5 +1,5 @@
 // Stand-in for the phone's IsolatedStorageSettings: the application's settings kept in a file of
-// its own IsolatedStorageFile, read back at the next start.
+// its own IsolatedStorageFile, saved by Save() and when the program ends, read back at the next start.
 using System.Collections.Generic;
 using System.IO;
 
@@ -19,6 +19,8 @@ namespace System.IO.IsolatedStorage
                 {
                     applicationSettings = new IsolatedStorageSettings();
                     applicationSettings.Load();
+                    // The phone saves the application's settings when it closes
+                    AppDomain.CurrentDomain.ProcessExit += (sender, args) => applicationSettings.Save();
                 }
                 return applicationSettings;
             }

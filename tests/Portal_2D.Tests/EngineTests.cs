@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using Microsoft.Xna.Framework.Animation;
 using System.Runtime.Loader;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.ParticleSystem;
@@ -29,6 +31,21 @@ namespace Portal_2D.Tests
             system.Update(Seconds(0.5f));
             Assert.Equal(0, system.ParticleCount);
             system.Unload();
+        }
+
+        [Fact]
+        public void ThePlayerLoadsWithItsSkeletonAndClips()
+        {
+            AnimatedModel player = TestGame.Game.Content.Load<AnimatedModel>("Player");
+            Assert.Contains(player.Model.Meshes, mesh => mesh.Name == "gun");
+            Animation animation = player.Animation;
+            Assert.Equal(new[] { "idle", "walk", "push", "aim", "shoot" }, animation.Animations.Select(clip => clip.Name));
+            // A second's clip sampled at 30 frames a second, every frame posing every bone
+            Assert.Equal(31, animation.Animations[0].Frames.Length);
+            Assert.All(animation.Animations.SelectMany(clip => clip.Frames), frame => Assert.Equal(animation.BoneCount, frame.BoneTransforms.Length));
+            for (int bone = 0; bone < animation.BoneCount; bone++)
+                Assert.True(animation.BoneParents[bone] < bone);
+            Assert.Equal(animation.BoneCount, animation.InverseBindPose.Length);
         }
 
         [Fact]

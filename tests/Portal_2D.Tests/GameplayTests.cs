@@ -128,23 +128,13 @@ namespace Portal_2D.Tests
         [Fact]
         public void TheTrialEndsAfterLevelSeven()
         {
-            StringWriter prompts = new StringWriter();
-            TextWriter oldOut = Console.Out;
-            Console.SetOut(prompts);
-            Console.SetIn(new StringReader("1\n"));
-            try
-            {
-                SGame game = TestGame.Play(7);
-                TestGame.Walk(0, 1, 1);
-                TestGame.Walk(1, 0, 4);
-                Assert.True(TestGame.Until(() => TestGame.Active is SMenu, 3));
-                Assert.Contains("End of trial", prompts.ToString());
-                Assert.Equal(7, game.CurrentLevel);
-            }
-            finally
-            {
-                Console.SetOut(oldOut);
-            }
+            TestGame.Answer("1");
+            SGame game = TestGame.Play(7);
+            TestGame.Walk(0, 1, 1);
+            TestGame.Walk(1, 0, 4);
+            Assert.True(TestGame.Until(() => TestGame.Active is SMenu, 3));
+            Assert.Contains("End of trial", TestGame.Output);
+            Assert.Equal(7, game.CurrentLevel);
         }
 
         [Fact]

@@ -1,4 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Microsoft.Xna.Framework;
@@ -16,6 +21,64 @@ namespace Portal_2D.Tests
     public static class TestGame
     {
         static Game1 game;
+        static Process server;
+        static StringWriter output = new StringWriter();
+        static TextWriter console = TextWriter.Synchronized(output);
+
+        /// <summary>
+        /// The server stand-in's folder of level downloads and its file of developer messages.
+        /// </summary>
+        public static readonly string Downloads, Messages;
+        static readonly List<string> requests = new List<string>();
+
+        /// <summary>
+        /// The server stand-in runs for the whole test run, with one developer message for the
+        /// start; the game reaches it through the proxy setting, as the README starts it.
+        /// </summary>
+        static TestGame()
+        {
+            string folder = Directory.CreateTempSubdirectory("portals-server").FullName;
+            Downloads = Directory.CreateDirectory(Path.Combine(folder, "downloads")).FullName;
+            Messages = Path.Combine(folder, "messages.xml");
+            File.WriteAllText(Messages, "<messages><message time=\"100\" title=\"Welcome\">Hello</message></messages>");
+            string script = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(script, "stubs", "level_server.py")))
+                script = Path.GetDirectoryName(script);
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            server = Process.Start(new ProcessStartInfo("python3", new[] { Path.Combine(script, "stubs", "level_server.py"),
+                "--port", port.ToString(), "--levels", Downloads, "--messages", Messages })
+            { RedirectStandardOutput = true, RedirectStandardError = true });
+            server.ErrorDataReceived += (sender, line) => { lock (requests) if (line.Data != null) requests.Add(line.Data); };
+            server.BeginErrorReadLine();
+            server.StandardOutput.ReadLine();
+            AppDomain.CurrentDomain.ProcessExit += (sender, args) => server.Kill();
+            Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + port);
+            Console.SetOut(console);
+            // Every developer message is new to this run's start
+            IsolatedStorageSettings.ApplicationSettings["LastMessageTime"] = "";
+            Console.SetIn(new StringReader(""));
+        }
+
+        /// <summary>
+        /// All that the game printed, its prompts among it.
+        /// </summary>
+        public static string Output { get { lock (console) return output.ToString(); } }
+
+        /// <summary>
+        /// The request lines that reached the server stand-in.
+        /// </summary>
+        public static string[] Requests { get { lock (requests) return requests.ToArray(); } }
+
+        /// <summary>
+        /// The answer lines for the next prompts.
+        /// </summary>
+        public static void Answer(params string[] lines)
+        {
+            Console.SetIn(new StringReader(string.Join("\n", lines) + "\n"));
+        }
         static int touchId = 100;
         static readonly MethodInfo addTouch = typeof(TouchPanel).GetMethod("AddEvent", BindingFlags.NonPublic | BindingFlags.Static,
             null, new[] { typeof(int), typeof(TouchLocationState), typeof(Vector2) }, null);
