@@ -80,11 +80,11 @@ class Store:
                     entry = ET.SubElement(authors, 'author', id=str(author_id), name=name)
                     if author_device == device:
                         entry.set('device_id', device)
-            items = list(self.levels.items())
+            newest = sorted(self.levels.items(), key=lambda item: -item[1]['order'])
             orders = {
-                'popular_levels': sorted(items, key=lambda item: -item[1]['plays']),
-                'newest_levels': sorted(items, key=lambda item: -item[1]['order']),
-                'my_levels': [item for item in items if item[1]['device'] == device],
+                'popular_levels': sorted(newest, key=lambda item: -item[1]['plays']),
+                'newest_levels': newest,
+                'my_levels': [item for item in newest if item[1]['device'] == device],
             }
             for tag, ordered in orders.items():
                 element = ET.SubElement(root, tag)
