@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
+using System.Collections.Generic;
+using System.Net.Http;
 using Microsoft.Xna.Framework.GamerServices;
 using ObmeZa.Util;
 using Portal_2D.Online;
@@ -84,6 +86,13 @@ namespace Portal_2D.Tests
                 for (int i = 0; i < LevelDirectory.LevelsToDL + 3; i++)
                     LevelDirectory.UploadLevel(string.Format(Corridor, "Store " + i), "Tester", "Level " + i, ok => uploaded++);
                 Assert.True(TestGame.Until(() => uploaded == LevelDirectory.LevelsToDL + 3, 10));
+                // The newest level is another player's: playing it counts as an attempt
+                using (HttpClient other = new HttpClient())
+                    other.PostAsync("http://levels.example/Apps/Portals2D/SubmitLevel.php", new FormUrlEncodedContent(new Dictionary<string, string> {
+                        { "author", "Other" }, { "device_id", "other-device" }, { "name", "Theirs" }, { "data", string.Format(Corridor, "Theirs") } })).Wait();
+                bool fetched = false;
+                LevelDirectory.BeginGettingData(0, () => fetched = true);
+                Assert.True(TestGame.Until(() => fetched, 5));
 
                 TestGame.Tap(200, 290);
                 Assert.True(TestGame.Until(() => TestGame.Active is SLevelSourceMenu, 2));
@@ -98,14 +107,16 @@ namespace Portal_2D.Tests
                 Assert.True(TestGame.Until(() => paged, 5));
                 Assert.True(LevelDirectory.NewestLevels.Count > LevelDirectory.LevelsToDL);
 
-                // The first popular level: an attempt, then its completion time
+                // The first popular level, the other player's: an attempt, then its completion time
                 TestGame.Seconds(1);
+                Assert.Equal("Theirs", LevelDirectory.PopularLevels[0].Name);
                 TestGame.Tap(400, 240);
                 Assert.True(TestGame.Until(() => TestGame.Active is SGame, 3));
                 SGame game = (SGame)TestGame.Active;
                 TestGame.Until(() => game.World.Player != null && game.World.levelInOutTimer < 0, 5);
                 TestGame.Walk(1, 0, 2);
                 int id = LevelDirectory.PopularLevels[0].Id;
+                Assert.Contains(TestGame.Requests, line => line.Contains("RegisterPlay.php?id=" + id + " "));
                 Assert.True(TestGame.Until(() => TestGame.Requests.Any(line => line.Contains("RegisterPlay.php?id=" + id + "&time=")), 5));
             }
             finally
