@@ -34,7 +34,7 @@ namespace Microsoft.Phone.Info
         {
             if (propertyName != "ANID") return null;
             byte[] hash = MD5.HashData(Encoding.UTF8.GetBytes(Environment.UserName + "@" + Environment.MachineName));
-            return "A=" + Convert.ToHexString(hash) + "&E=000&W=0";
+            return "A=" + Convert.ToHexString(hash);
         }
     }
 }
