@@ -100,9 +100,12 @@ namespace Microsoft.Xna.Framework.ParticleSystem
         protected int activeVCount;
         protected float currentTime;
 
+        /// <summary>
+        /// Two triangles a quad, clockwise as the camera sees them.
+        /// </summary>
         private static readonly Vector2[] corners = new Vector2[] {
-            new Vector2(-1, -1), new Vector2(1, -1), new Vector2(1, 1),
-            new Vector2(-1, -1), new Vector2(1, 1), new Vector2(-1, 1) };
+            new Vector2(-1, -1), new Vector2(-1, 1), new Vector2(1, 1),
+            new Vector2(-1, -1), new Vector2(1, 1), new Vector2(1, -1) };
 
         public Texture2D Texture
         {
@@ -234,13 +237,11 @@ namespace Microsoft.Xna.Framework.ParticleSystem
             {
                 GraphicsDevice.BlendState = Additive ? BlendState.Additive : BlendState.AlphaBlend;
                 GraphicsDevice.DepthStencilState = DepthStencilState.DepthRead;
-                GraphicsDevice.RasterizerState = RasterizerState.CullNone;
 
                 GraphicsDevice.DrawUserPrimitives(PrimitiveType.TriangleList, verticies, 0, activeVCount / 3);
                 Renderer.DrawCalls++;
 
                 GraphicsDevice.DepthStencilState = DepthStencilState.Default;
-                GraphicsDevice.RasterizerState = RasterizerState.CullCounterClockwise;
             }
 
             base.Draw(gameTime);
