@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Xml.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Portal_2D.Objects;
@@ -101,6 +103,11 @@ namespace Portal_2D.Tests
             float facing = robot.Rotation;
             Paint(6, 3);
             Assert.Equal(MathHelper.PiOver2, MathHelper.WrapAngle(robot.Rotation - facing), 0.01f);
+
+            // The level that playtest and save use keeps the turn
+            string written = (string)typeof(SLevelEditor).GetMethod("BuildLevelDataString", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor, null);
+            XElement saved = XDocument.Parse(written).Root.Element("objects").Element("robot");
+            Assert.Equal(robot.Rotation, float.Parse(saved.Attribute("rot").Value, CultureInfo.InvariantCulture), 0.01f);
         }
 
         [Fact]
@@ -181,11 +188,14 @@ namespace Portal_2D.Tests
         }
 
         [Fact]
-        public void OpenWithNoUploadedLevelsSaysSo()
+        public void OpenIsGreyedWithNoUploadedLevels()
         {
             LevelDirectory.MyLevels.Clear();
+            LevelDirectory.OnLevelsUpdated();
+            string before = TestGame.Output;
             Tap(Open);
-            Assert.True(TestGame.Until(() => TestGame.Output.EndsWith("== No levels ==\nYou have not uploaded any levels to open\n1) Ok\nAnswer with a number (Enter: 1):\n"), 2));
+            TestGame.Seconds(1);
+            Assert.Equal(before, TestGame.Output);
             Assert.Same(editor, TestGame.Active);
         }
 

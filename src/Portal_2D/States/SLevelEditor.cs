@@ -477,7 +477,7 @@ namespace Portal_2D.States
                 Texture = Game.Content.Load<Texture2D>("Icons/appbar.save.rest")
             });
 
-            appBar.Icons.Add(new ApplicationBar.Icon()
+            appBar.Icons.Add(openIcon = new ApplicationBar.Icon()
             {
                 Name = "Open",
                 OnSelect = a =>
@@ -752,12 +752,11 @@ namespace Portal_2D.States
                             XElement objXml = null;
                             if (obj is ORobot)
                             {
-                                // Robots facing the default direction on a non-floor tile are
-                                // written as objects to keep the tile. Otherwise the tile char
-                                // becomes 'R' and the rotation is lost. That rotation check
-                                // divides by pi, not pi/2, so rotations of pi also count as 0 mod
-                                // 4 only for whole multiples of 2pi.
-                                if (tileC != 'R' && tileC != ' ' && ((int)Math.Round((obj as ORobot).Rotation / MathHelper.Pi) + 4096) % 4 == 0)
+                                // Turned robots, counted in quarter turns as the editor turns
+                                // them, are written as objects to keep their rotation. A robot
+                                // from the 'R' tile char faces -Z, two quarter turns as counted
+                                // here, so only such unturned ones become the 'R' char.
+                                if (((int)Math.Round((obj as ORobot).Rotation / MathHelper.PiOver2) + 4096) % 4 != 2)
                                 {
                                     objXml = new XElement("robot");
                                 }
