@@ -156,7 +156,9 @@ namespace Portal_2D.Tests
             TestGame.Answer("Maker");
             Tap(Save);
             Assert.True(TestGame.Until(() => TestGame.Output.Contains("== Upload complete! =="), 5));
-            Assert.True(TestGame.Until(() => LevelDirectory.MyLevels.Any(level => level.Name == name), 5));
+            // The Open icon lights up a frame after the refreshed list comes in
+            ApplicationBar.Icon openIcon = (ApplicationBar.Icon)typeof(SLevelEditor).GetField("openIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(editor);
+            Assert.True(TestGame.Until(() => LevelDirectory.MyLevels.Any(level => level.Name == name) && openIcon.Enabled, 5));
 
             // Open lists the player's levels; the saved one comes back as it was painted
             editor.World.Level.SetTile(1, 1, TileTemplate.Templates[' ']);
