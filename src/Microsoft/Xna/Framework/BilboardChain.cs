@@ -52,15 +52,15 @@ namespace Microsoft.Xna.Framework
             {
                 float time = chain.currentTime - this.TimeCreated;
 
-                // The absolute position is the start offset plus velocity times age plus Gravity
-                // times age squared, with no half factor. For example, age 0.1 s and Gravity
-                // (0,-10,0) give a drop of 0.1 on Y.
-                return Position + Velocity * time + chain.Gravity * time * time;
+                // The absolute position is the start offset plus velocity times age plus half
+                // Gravity times age squared, as Draw places it. For example, age 0.1 s and Gravity
+                // (0,-10,0) give a drop of 0.05 on Y.
+                return Position + Velocity * time + chain.Gravity * time * time / 2;
             }
 
             public void SetPosition(BilboardChain chain, Vector3 position)
             {
-                Position = position - GetPosition(chain);
+                Position += position - GetPosition(chain);
             }
 
             public void SetVelocity(BilboardChain chain, Vector3 velocity)

@@ -158,11 +158,10 @@ namespace Microsoft.Xna.Framework
             /// <returns>The nodes position</returns>
             public Vector3 GetPosition(BilboardChainSystem chain)
             {
-                // Uses g*t*t, while Update draws with g*t*t/2, so this result can differ from the
-                // drawn position when Gravity is non-zero.
+                // Uses g*t*t/2, as Update draws the node.
                 float time = chain.currentTime - TimeCreated;
 
-                return Position + (Velocity * time) + (chain.Gravity * time * time);
+                return Position + (Velocity * time) + (chain.Gravity * time * time / 2f);
             }
 
             /// <summary>
@@ -172,9 +171,9 @@ namespace Microsoft.Xna.Framework
             /// <param name="position">The position</param>
             public void SetPosition(BilboardChainSystem chain, Vector3 position)
             {
-                // Subtracts the node's whole current evaluated position, including the old
-                // Position, from the target.
-                Position = position - GetPosition(chain);
+                // Shifts the base position by the gap between the target and the node's current
+                // evaluated position.
+                Position += position - GetPosition(chain);
             }
 
             /// <summary>
@@ -415,7 +414,7 @@ namespace Microsoft.Xna.Framework
                         float startTime = nodes[c, firstNode].TimeCreated;
                         // LastNode is one past the newest node, so the newest sits at the slot
                         // before it, wrapping from 0 to NODECOUNT - 1.
-                        float endTime = nodes[c, lastNode == 0 ? nodesCount - 1 : lastNode].TimeCreated;
+                        float endTime = nodes[c, lastNode == 0 ? nodesCount - 1 : lastNode - 1].TimeCreated;
                         float timeLength = endTime - startTime;
 
                         // Cache the start node position

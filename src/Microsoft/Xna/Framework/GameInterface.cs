@@ -105,6 +105,9 @@ namespace Microsoft.Xna.Framework
                         break;
                     }
                 }
+                // A segment whose value is null ends the path; it is not searched for at the top.
+                if (next == null && obj == null)
+                    return null;
 
                 // Attempt indirected look up
                 if (next != null)
@@ -214,11 +217,12 @@ namespace Microsoft.Xna.Framework
 
             // First: Follow object hierarchy down
             {
-                object obj = GetObject(ref name, false);
+                string last = name;
+                object obj = GetObject(ref last, false);
 
                 if (obj != null)
                 {
-                    return new PropertyBinding(obj, obj.GetType().GetProperty(name));
+                    return new PropertyBinding(obj, obj.GetType().GetProperty(last));
                 }
 
                 int binding = name.IndexOf('.');

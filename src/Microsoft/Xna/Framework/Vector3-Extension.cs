@@ -12,7 +12,7 @@ namespace Microsoft.Xna.Framework
     {
         public static string ToString(Vector3 vec)
         {
-            return vec.X + ", " + vec.Y + ", " + vec.Z;
+            return vec.X.ToString(CultureInfo.InvariantCulture) + ", " + vec.Y.ToString(CultureInfo.InvariantCulture) + ", " + vec.Z.ToString(CultureInfo.InvariantCulture);
         }
         public static Vector3 Parse(string str)
         {

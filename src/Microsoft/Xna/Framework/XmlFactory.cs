@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.ExceptionServices;
 using System.Xml.Serialization;
 
 namespace Microsoft.Xna.Framework
@@ -16,14 +17,14 @@ namespace Microsoft.Xna.Framework
             C temp = null;
             try
             {
-                TextReader tr = new StreamReader(TitleContainer.OpenStream("Content\\" + name + ".xml"));
-
-                temp = (C)ser.Deserialize(tr);
+                using (TextReader tr = new StreamReader(TitleContainer.OpenStream("Content\\" + name + ".xml")))
+                    temp = (C)ser.Deserialize(tr);
             }
-            catch (Exception exc)
+            catch (Exception exc) when (exc.InnerException != null)
             {
-                // Rethrows the inner exception, which is where the serializer puts the real cause.
-                throw exc.InnerException;
+                // Rethrows the inner exception, which is where the serializer puts the real cause;
+                // any other failure, such as a missing file, passes on as it is.
+                ExceptionDispatchInfo.Capture(exc.InnerException).Throw();
             }
 
             return temp;

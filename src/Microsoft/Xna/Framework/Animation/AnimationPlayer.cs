@@ -208,7 +208,9 @@ public class AnimationPlayer
 				Matrix matrix = Matrix.Lerp(frame.BoneTransforms[j], frame2.BoneTransforms[j], animations[i].SpillOver);
 				if (num == 0f)
 				{
-					skinCache[j] = matrix * lerp;
+					// A play that has not faded in yet still poses the skeleton until a weighted
+					// play replaces it.
+					skinCache[j] = (lerp == 0f) ? matrix : matrix * lerp;
 				}
 				else
 				{
@@ -225,8 +227,8 @@ public class AnimationPlayer
 			}
 		}
 		// Renormalises when the total weight stays under 1, for example during fades. If every
-		// play skipped or had zero weight, num is 0 here.
-		if (num != 1f)
+		// play skipped or had zero weight, num is 0 here and the last play's pose stands.
+		if (num != 1f && num != 0f)
 		{
 			for (int k = 0; k < skinCache.Length; k++)
 			{

@@ -140,9 +140,8 @@ namespace Microsoft.Xna.Framework.Input
 
 		public void UpdatePosition(int touchId, Vector2 pos)
 		{
-			// An id that is not found falls through to index 0, so the first touch gets updated;
-			// with no touches at all the indexer throws.
-			int index = 0;
+			// An id that is not found leaves every touch as it is.
+			int index = -1;
 			for (int i = 0; i < this.touches.Count; i++)
 			{
 				if (this.touches[i].Id == touchId)
@@ -151,6 +150,8 @@ namespace Microsoft.Xna.Framework.Input
 					break;
 				}
 			}
+			if (index == -1)
+				return;
 			Touch touch = this.touches[index];
 			touch.OldPosition = touch.Position;
 			touch.Position = pos;
@@ -180,7 +181,7 @@ namespace Microsoft.Xna.Framework.Input
 			for (int i = 0; i < this.touches.Count; i++)
 			{
 				Touch t = this.touches[i];
-				if (t.TouchState != TouchState.Releasing)
+				if (t.TouchState < TouchState.Releasing)
 				{
 					t.TouchState = TouchState.Releasing;
 				}
