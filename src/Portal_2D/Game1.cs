@@ -18,7 +18,7 @@ namespace Portal_2D
         GraphicsDeviceManager graphics;
         int curFrame;
 
-        public Action OnFrame;
+        public event Action OnFrame;
 
         public Game1()
         {
@@ -84,8 +84,7 @@ namespace Portal_2D
             {
                 ObmeZa.Util.MessageGetter.DisplayMessagesFor("Portals2D");
             }
-            Action tmp = OnFrame;
-            OnFrame = null;
+            Action tmp = System.Threading.Interlocked.Exchange(ref OnFrame, null);
             if (tmp != null)
                 tmp();
             bool back = GamePad.GetState(PlayerIndex.One).Buttons.Back == ButtonState.Pressed;

@@ -46,6 +46,12 @@ namespace Portal_2D.Tests
             Assert.True(output.LastIndexOf("== First ==") < output.LastIndexOf("== Second =="));
             Assert.DoesNotContain("== Third ==", output);
             Assert.DoesNotContain("== Old ==", output);
+
+            // A message with no time is shown all the same, after the one before it
+            File.WriteAllText(TestGame.Messages, "<messages><message time=\"500\" title=\"Timed\">d</message><message title=\"Untimed\">e</message></messages>");
+            TestGame.Answer("1", "1");
+            MessageGetter.DisplayMessagesFor("Portals2D");
+            Assert.True(TestGame.Until(() => TestGame.Output.Contains("== Untimed =="), 5));
         }
 
         [Fact]
@@ -86,12 +92,19 @@ namespace Portal_2D.Tests
                 for (int i = 0; i < LevelDirectory.LevelsToDL + 3; i++)
                     LevelDirectory.UploadLevel(string.Format(Corridor, "Store " + i), "Tester", "Level " + i, ok => uploaded++);
                 Assert.True(TestGame.Until(() => uploaded == LevelDirectory.LevelsToDL + 3, 10));
+                // The store refuses a level with no name, and the uploader hears of it
+                bool? refused = null;
+                LevelDirectory.UploadLevel(string.Format(Corridor, "Unnamed"), "Tester", "", ok => refused = ok);
+                Assert.True(TestGame.Until(() => refused == false, 5));
                 // The newest level is another player's: playing it counts as an attempt
                 using (HttpClient other = new HttpClient())
                     other.PostAsync("http://levels.example/Apps/Portals2D/SubmitLevel.php", new FormUrlEncodedContent(new Dictionary<string, string> {
                         { "author", "Other" }, { "device_id", "other-device" }, { "name", "Theirs" }, { "data", string.Format(Corridor, "Theirs") } })).Wait();
                 bool fetched = false;
                 LevelDirectory.BeginGettingData(0, () => fetched = true);
+                // The lists change between frames, not while the game reads them
+                System.Threading.Thread.Sleep(1000);
+                Assert.False(fetched);
                 Assert.True(TestGame.Until(() => fetched, 5));
 
                 TestGame.Tap(200, 290);

@@ -60,9 +60,9 @@ namespace ObmeZa.Util
                                 m++;
                                 if (m >= messages.Length) return;
                                 XElement msg = messages[m];
-                                // A message without a "time" attribute throws here, ending the
-                                // chain for it and all that follow.
-                                string messageTime = msg.Attribute("time").Value;
+                                // A message without a "time" attribute is shown but not marked
+                                // seen.
+                                string messageTime = (string)msg.Attribute("time");
                                 Action markSeen = () =>
                                 {
                                     if (!String.IsNullOrEmpty(messageTime))

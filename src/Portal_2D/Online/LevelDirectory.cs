@@ -100,7 +100,7 @@ namespace Portal_2D.Online
                 int id = i < levels.Count ? levels[i].Id : -1;
                 serializer.Serialize(ref id);
                 LevelEntry level = GetLevel(id);
-                levels.Add(level);
+                if (serializer.IsReading) levels.Add(level);
             }
         }
 
@@ -291,13 +291,17 @@ namespace Portal_2D.Online
                         using (Stream stream = response.GetResponseStream())
                         {
                             XDocument levels = XDocument.Load(XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit }));
-                            if (page == 0) ClearLevels();
-                            ProcessData(levels.Root);
-                            cancelGettingLevels = null;
-                            if (onComplete != null) onComplete();
+                            // The lists change on the game's thread, between the frames that read them
+                            Game1.Game.OnFrame += () =>
+                            {
+                                if (page == 0) ClearLevels();
+                                ProcessData(levels.Root);
+                                cancelGettingLevels = null;
+                                if (onComplete != null) onComplete();
+                            };
                         }
                     }
-                    catch { }
+                    catch { cancelGettingLevels = null; }
                 }, null);
         }
         public static void GetNextPage(Action onComplete)
@@ -323,10 +327,18 @@ namespace Portal_2D.Online
             request.ContentType = "application/x-www-form-urlencoded";
             request.BeginGetRequestStream((ar) =>
                 {
-                    using (Stream stream = request.EndGetRequestStream(ar))
+                    try
                     {
-                        byte[] byteArray = Encoding.UTF8.GetBytes(postData);
-                        stream.Write(byteArray, 0, byteArray.Length);
+                        using (Stream stream = request.EndGetRequestStream(ar))
+                        {
+                            byte[] byteArray = Encoding.UTF8.GetBytes(postData);
+                            stream.Write(byteArray, 0, byteArray.Length);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        if (onComplete != null) onComplete(false);
+                        return;
                     }
                     request.BeginGetResponse((ar2) =>
                         {
@@ -340,7 +352,7 @@ namespace Portal_2D.Online
                                 LevelDirectory.BeginGettingData(0, null);
                                 if (onComplete != null) onComplete(true);
                             }
-                            catch (Exception) { }
+                            catch (Exception) { if (onComplete != null) onComplete(false); }
                         }, null);
                 }, null);
         }
@@ -351,7 +363,7 @@ namespace Portal_2D.Online
             WebRequest request = WebRequest.Create("http://levels.example/Apps/Portals2D/RegisterPlay.php?id=" + level.Id);
             request.BeginGetResponse((ar) =>
                 {
-                    try { request.EndGetResponse(ar); } catch { }
+                    try { request.EndGetResponse(ar).Dispose(); } catch { }
                 }, null);
         }
 
@@ -362,7 +374,7 @@ namespace Portal_2D.Online
                 + "&time=" + Math.Round(completeTime));
             request.BeginGetResponse((ar) =>
             {
-                try { request.EndGetResponse(ar); }
+                try { request.EndGetResponse(ar).Dispose(); }
                 catch { }
             }, null);
         }
@@ -375,9 +387,12 @@ namespace Portal_2D.Online
                 {
                     try
                     {
-                        request.EndGetResponse(ar);
-                        MyLevels.Remove(level);
-                        if (onDelete != null) onDelete();
+                        request.EndGetResponse(ar).Dispose();
+                        Game1.Game.OnFrame += () =>
+                        {
+                            MyLevels.Remove(level);
+                            if (onDelete != null) onDelete();
+                        };
                         BeginGettingData(0, null);
                     }
                     catch { }

@@ -98,8 +98,12 @@ namespace Portal_2D.Online
                     using (IsolatedStorageFileStream local = isolatedStorage.CreateFile(levelPath))
                     {
                         BinaryWriter writer = new BinaryWriter(local);
-                        writer.Write((long)date);
+                        // The date goes in once the whole level is written, so a cut-off copy is
+                        // fetched again
+                        writer.Write(-1L);
                         rstream.CopyTo(local);
+                        local.Position = 0;
+                        writer.Write((long)date);
                         if (OnNewLevel != null)
                             OnNewLevel(levelPath);
                     }
