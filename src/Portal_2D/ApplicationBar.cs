@@ -297,9 +297,8 @@ namespace Portal_2D
 
             Renderer.EndSpriteBatch( );
 
-            // OnExpanded may be null only when ExpandSize is zero, and then expandedSize eases
-            // back to zero before this runs.
-            if (expandedSize > 0 && ExtraBounds.Width > 0 && ExtraBounds.Height > 0)
+            // OnExpanded may be null while expandedSize still eases back to zero.
+            if (OnExpanded != null && expandedSize > 0 && ExtraBounds.Width > 0 && ExtraBounds.Height > 0)
                 OnExpanded(ExtraBounds);
             
             base.Draw( gameTime );

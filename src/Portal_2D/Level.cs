@@ -84,6 +84,7 @@ namespace Portal_2D {
 				}
 			}
 			Tiles = newtiles;
+			InvalidateBatchCache();
 		}
 		public void SetTile(int tx, int ty, TileTemplate template) {
 

@@ -796,12 +796,13 @@ namespace Portal_2D
                         if (ms > 0)
                         {
                             possible2 = GetPossibleMovementBlocks(tAt, mov * (1 - possible), new Vector3(0.5f, 0.5f, 0.5f), out hit);
-                            ms *= 1 - possible2;
+                            ms *= possible2;
                         }
 
-                        // Example: possible 0.2 and ms 0.5 give 1 - 0.8 * 0.5 = 0.6. The block is
-                        // moved by mov * 0.4, and the mover may go 60%.
-                        float newPossible = 1 - (1 - possible) * ms;
+                        // ms is the share of mov that the block can still go. Example: possible
+                        // 0.2 and ms 0.4 give 0.6. The block is moved by mov * 0.4, and the mover
+                        // may go 60%.
+                        float newPossible = possible + ms;
                         obj.Translation += mov * (newPossible - possible);
                         possible = newPossible;
 

@@ -180,6 +180,22 @@ namespace Portal_2D.Tests
         }
 
         [Fact]
+        public void AnUploadTheStoreRefusesLeavesTheChangesUnsaved()
+        {
+            Choose('S');
+            Paint(1, 1);
+            Choose('D');
+            Paint(4, 1);
+            // The store takes no level without a name
+            editor.AuthorName = "Maker";
+            editor.LevelName = "";
+            typeof(SLevelEditor).GetProperty("hasBeenTested", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(editor, true);
+            Tap(Save);
+            Assert.True(TestGame.Until(() => TestGame.Output.Contains("== Upload failed =="), 5));
+            Assert.True((bool)typeof(SLevelEditor).GetProperty("unsavedChanges", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(editor));
+        }
+
+        [Fact]
         public void SaveRefusesALevelWithoutStartOrEnd()
         {
             Choose('D');

@@ -43,6 +43,10 @@ namespace Portal_2D.Tests
             SGame game = TestGame.Play(1);
             TestGame.Walk(1, 0, 0.5f);
             StateManager.SendBack();
+            // The level stands still behind the menu
+            float time = game.World.CompleteTime;
+            TestGame.Seconds(0.5f);
+            Assert.Equal(time, game.World.CompleteTime);
             TestGame.Tap(200, 240);
             float walked = game.World.Player.Translation.X;
             Assert.True(walked > 2);

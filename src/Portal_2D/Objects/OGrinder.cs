@@ -66,7 +66,7 @@ namespace Portal_2D.Objects
                     ShrinkingObject shrinkingObject = shrinkingObjects[i];
                     shrinkingObject.Lerp += dt;
 
-                    if (shrinkingObjects[i].Lerp > 1)
+                    if (shrinkingObject.Lerp > 1)
                         shrinkingObjects.RemoveAt(i--);
                     else
                         shrinkingObjects[i] = shrinkingObject;

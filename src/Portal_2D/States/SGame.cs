@@ -204,7 +204,8 @@ namespace Portal_2D.States
 
 		public override void Update(GameTime gameTime)
 		{
-			World.Update(gameTime);
+			if (!pauseGUI.Active)
+				World.Update(gameTime);
 			pauseGUI.Update(gameTime);
 
 			base.Update(gameTime);

@@ -449,12 +449,11 @@ namespace Portal_2D.States
                     return;
                 }
  
-                // The success flag is not read. The message and the clean state follow any
-                // callback.
+                // Only a successful upload leaves the level saved.
                 Action<bool> onSaved = success =>
                 {
-                    Guide.BeginShowMessageBox("Upload complete!", "Your level was successfully uploaded", new string[] { "Ok" }, 0, MessageBoxIcon.Alert, null, null);
-                    unsavedChanges = false;
+                    Guide.BeginShowMessageBox(success ? "Upload complete!" : "Upload failed", success ? "Your level was successfully uploaded" : "Your level could not be uploaded, please try again later", new string[] { "Ok" }, 0, MessageBoxIcon.Alert, null, null);
+                    if (success) unsavedChanges = false;
                 };
 
                 // With curLevel set, the upload passes its Id along with the level data.

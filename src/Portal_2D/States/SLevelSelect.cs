@@ -31,7 +31,7 @@ namespace Portal_2D.States
 		public SLevelSelect()
 			: base(Renderer.Game)
 		{
-			// This block touches swipey before LoadContent has created it.
+			// State's constructor has run LoadContent, so swipey exists here.
 			if (this.LevelProvider == null)
 			{
 				try

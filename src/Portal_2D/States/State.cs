@@ -293,9 +293,11 @@ namespace Portal_2D.States
                 for (int i = 0; i < gui.Gestures.Count; i++)
                 {
                     GameInterface gameInterface = gui.Gestures[i].GameInterface;
-                    gameInterface.Sources.Add(GameInterface);
                     if (gameInterface != null)
+                    {
+                        gameInterface.Sources.Add(GameInterface);
                         gameInterface.PropertyInterfaces.Add(GameInterface.GetProperty);
+                    }
                 }
             }
         }

@@ -111,7 +111,7 @@ namespace Portal_2D.States
                 }
                 // An opaque screen covers all higher-order layers too, so the loop ends; only a
                 // fully transparent layer lets the next one draw.
-                if (!States[targetStateIndex].Transparent)
+                if (States[targetStateIndex].DrawOrder == currentDrawOrder && States[targetStateIndex].Visible && !States[targetStateIndex].Transparent)
                     break;
                 lastDrawOrder = currentDrawOrder;
             }

@@ -136,7 +136,7 @@ namespace Portal_2D.States.GUI
             Point max = new Point((int)System.Math.Round(rect.Right * ScreenScale.X), (int)System.Math.Round(rect.Bottom * ScreenScale.Y));
             return new Rectangle(min.X, min.Y, max.X - min.X, max.Y - min.Y);
         }
-        public Vector2 WorldToLocal(Vector2 pnt) { return (pnt - TopLeft) / ScreenScale; }
+        public Vector2 WorldToLocal(Vector2 pnt) { return pnt / ScreenScale - TopLeft; }
         public Rectangle LocalToWorld(Rectangle rect)
         {
             Vector2 pos = TopLeft;

@@ -68,7 +68,7 @@ namespace Portal_2D.States.GUI
 							// origin and scroll offset.
 							Vector2 tap = (performance.Touches[0].Position - TopLeft - new Vector2(0, scrollY)) / new Vector2(IconHitSizeX, IconHitSizeY);
 							
-							int tx = (int)MathHelper.Clamp((int)Math.Floor(tap.X),0, IconCountX);
+							int tx = (int)MathHelper.Clamp((int)Math.Floor(tap.X),0, IconCountX - 1);
 							int ty = (int)Math.Floor(tap.Y);
 							
 							int id = tx + ty * IconCountX;

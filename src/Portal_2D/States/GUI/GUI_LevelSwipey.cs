@@ -206,15 +206,15 @@ namespace Portal_2D.States.GUI
 				{
 					int sourceIndex = index + delta;
 
+					if (p > 0 && prevCurNext[index] != null)
+					{
+						prevCurNext[index].Unload();
+					}
+
 					if (sourceIndex < 0 || sourceIndex >= 3)
 						prevCurNext[index] = null;
 					else
 					{
-						if (p > 0 && prevCurNext[index] != null)
-						{
-							prevCurNext[index].Unload();
-						}
-
 						prevCurNext[index] = prevCurNext[sourceIndex];
 					}
 
