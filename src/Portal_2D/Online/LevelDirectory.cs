@@ -291,7 +291,7 @@ namespace Portal_2D.Online
                         using (Stream stream = response.GetResponseStream())
                         {
                             XDocument levels = XDocument.Load(XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit }));
-                            // The lists change on the game's thread, between the frames that read them
+                            // The lists change on the game's thread, between the frames that read them.
                             Game1.Game.OnFrame += () =>
                             {
                                 if (page == 0) ClearLevels();

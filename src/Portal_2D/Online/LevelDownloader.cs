@@ -99,7 +99,7 @@ namespace Portal_2D.Online
                     {
                         BinaryWriter writer = new BinaryWriter(local);
                         // The date goes in once the whole level is written, so a cut-off copy is
-                        // fetched again
+                        // fetched again.
                         writer.Write(-1L);
                         rstream.CopyTo(local);
                         local.Position = 0;
