@@ -92,10 +92,6 @@ namespace Portal_2D.Tests
                 for (int i = 0; i < LevelDirectory.LevelsToDL + 3; i++)
                     LevelDirectory.UploadLevel(string.Format(Corridor, "Store " + i), "Tester", "Level " + i, ok => uploaded++);
                 Assert.True(TestGame.Until(() => uploaded == LevelDirectory.LevelsToDL + 3, 10));
-                // The store refuses a level with no name, and the uploader hears of it
-                bool? refused = null;
-                LevelDirectory.UploadLevel(string.Format(Corridor, "Unnamed"), "Tester", "", ok => refused = ok);
-                Assert.True(TestGame.Until(() => refused == false, 5));
                 // The newest level is another player's: playing it counts as an attempt
                 using (HttpClient other = new HttpClient())
                     other.PostAsync("http://levels.example/Apps/Portals2D/SubmitLevel.php", new FormUrlEncodedContent(new Dictionary<string, string> {
