@@ -138,12 +138,11 @@ namespace Microsoft.Xna.Framework
                 for (int i = 0; i < crntSize.X; i++)
                     for (int j = crntSize.Y - 1; j >= 0; j--)
                     {
-                        // The flag is true when a cell is present, despite its name; a read makes
-                        // a new T or clears the cell.
-                        bool missing = container[i, j] != null;
-                        if (serializer.Serialize(ref missing))
+                        // A read makes a new T or clears the cell.
+                        bool present = container[i, j] != null;
+                        if (serializer.Serialize(ref present))
                         {
-                            container[i, j] = missing ? new T() : null;
+                            container[i, j] = present ? new T() : null;
                         }
                         if (container[i, j] != null)
                         {

@@ -225,10 +225,10 @@ namespace Microsoft.Xna.Framework
                     return new PropertyBinding(obj, obj.GetType().GetProperty(last));
                 }
 
-                int binding = name.IndexOf('.');
+                int dot = name.IndexOf('.');
                 // A dotted name whose parent did not resolve stops here and is not tried as a
                 // plain property.
-                if (binding >= 0)
+                if (dot >= 0)
                     return null;
             }
 

@@ -5,9 +5,9 @@ namespace Microsoft.Xna.Framework {
 	/// Binding between a source object and a method.
 	/// </summary>
 	public struct MethodBinding {
-		public MethodBinding (object _source, MethodInfo _property) {
+		public MethodBinding (object _source, MethodInfo _method) {
 			source = _source;
-			method = _property;
+			method = _method;
 		}
 		object source;
 		MethodInfo method;

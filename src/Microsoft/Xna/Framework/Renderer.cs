@@ -498,12 +498,12 @@ namespace Microsoft.Xna.Framework
                         // non-bool value in Tag gets overwritten on the first check.
                         if (!(mePart.Tag is bool))
                         {
-                            VertexElement[] free = mePart.VertexBuffer.VertexDeclaration.GetVertexElements();
-                            for (int ind = 0; ind < free.Length; ind++)
+                            VertexElement[] elements = mePart.VertexBuffer.VertexDeclaration.GetVertexElements();
+                            for (int ind = 0; ind < elements.Length; ind++)
                             {
                                 // A part counts as skinned only if its vertex declaration carries
                                 // blend indices.
-                                if (free[ind].VertexElementUsage == VertexElementUsage.BlendIndices)
+                                if (elements[ind].VertexElementUsage == VertexElementUsage.BlendIndices)
                                 {
                                     skinned = true;
                                 }

@@ -87,20 +87,20 @@ public class AnimationPlayer
 		{
 			return;
 		}
-		int num = -1;
+		int index = -1;
 		for (int i = 0; i < requests.Count; i++)
 		{
 			if (requests[i].Importance < anim.Importance)
 			{
-				num = i;
+				index = i;
 				break;
 			}
 		}
-		if (num == -1)
+		if (index == -1)
 		{
-			num = requests.Count;
+			index = requests.Count;
 		}
-		requests.Insert(num, anim);
+		requests.Insert(index, anim);
 	}
 
 	public void Update(float dt)
@@ -111,20 +111,20 @@ public class AnimationPlayer
 			// starting with a blend weight of zero.
 			if (animations.FirstOrDefault((AnimationPlay a) => a.AnimationState == requests[j]) == null)
 			{
-				int num = -1;
+				int index = -1;
 				for (int i = 0; i < animations.Count; i++)
 				{
 					if (animations[i].Importance < requests[j].Importance)
 					{
-						num = i;
+						index = i;
 						break;
 					}
 				}
-				if (num == -1)
+				if (index == -1)
 				{
-					num = animations.Count;
+					index = animations.Count;
 				}
-				animations.Insert(num, new AnimationPlay(requests[j]));
+				animations.Insert(index, new AnimationPlay(requests[j]));
 			}
 		}
 		for (int k = 0; k < animations.Count; k++)
@@ -138,8 +138,8 @@ public class AnimationPlayer
 				{
 					animationPlay.Enabled = false;
 				}
-				bool flag = IncrementAnimation(animationPlay, dt);
-				if (flag && animationPlay.PlayMode == AnimationState.PlayModeE.Once)
+				bool completed = IncrementAnimation(animationPlay, dt);
+				if (completed && animationPlay.PlayMode == AnimationState.PlayModeE.Once)
 				{
 					// A Once play that finished keeps playing from the start only if it was
 					// requested again this frame.
@@ -163,7 +163,7 @@ public class AnimationPlayer
 			else
 			{
 				// The blend weight moves by 8 per second, so a full fade in or out takes 0.125 s.
-				animationPlay.Lerp = MathHelper.Clamp(animationPlay.Lerp + (animationPlay.Enabled ? (dt * 8f) : (0f - dt * 8f)), 0f, 1f);
+				animationPlay.Lerp = MathHelper.Clamp(animationPlay.Lerp + (animationPlay.Enabled ? (dt * 8f) : (-dt * 8f)), 0f, 1f);
 			}
 		}
 		requests.Clear();
@@ -181,21 +181,21 @@ public class AnimationPlayer
 		{
 			skinCache = new Matrix[animation.BoneCount];
 		}
-		float num = 0f;
+		float totalWeight = 0f;
 		for (int i = 0; i < animations.Count; i++)
 		{
-			int num2 = animations[i].Frame;
-			int num3 = animations[i].Frame + 1;
-			if (num2 >= animations[i].Sequence.Frames.Length)
+			int frameIndex = animations[i].Frame;
+			int nextFrameIndex = animations[i].Frame + 1;
+			if (frameIndex >= animations[i].Sequence.Frames.Length)
 			{
-				num2 = animations[i].Sequence.Frames.Length - 1;
+				frameIndex = animations[i].Sequence.Frames.Length - 1;
 			}
-			if (num3 >= animations[i].Sequence.Frames.Length)
+			if (nextFrameIndex >= animations[i].Sequence.Frames.Length)
 			{
-				num3 = animations[i].Sequence.Frames.Length - 1;
+				nextFrameIndex = animations[i].Sequence.Frames.Length - 1;
 			}
-			Frame frame = animations[i].Sequence.Frames[num2];
-			Frame frame2 = animations[i].Sequence.Frames[num3];
+			Frame frame = animations[i].Sequence.Frames[frameIndex];
+			Frame nextFrame = animations[i].Sequence.Frames[nextFrameIndex];
 			if (frame.BoneTransforms == null)
 			{
 				continue;
@@ -205,8 +205,8 @@ public class AnimationPlayer
 			{
 				// Consecutive frames are linearly blended; past the sequence end both indices
 				// clamp to the last frame.
-				Matrix matrix = Matrix.Lerp(frame.BoneTransforms[j], frame2.BoneTransforms[j], animations[i].SpillOver);
-				if (num == 0f)
+				Matrix matrix = Matrix.Lerp(frame.BoneTransforms[j], nextFrame.BoneTransforms[j], animations[i].SpillOver);
+				if (totalWeight == 0f)
 				{
 					// A play that has not faded in yet still poses the skeleton until a weighted
 					// play replaces it.
@@ -215,32 +215,32 @@ public class AnimationPlayer
 				else
 				{
 					// Higher-importance plays claim weight first, and each lower play only gets
-					// the remainder (1 - num) scaled by its own weight. With weights 0.5 and 1,
-					// the first adds 0.5 and the second adds 0.5.
-					skinCache[j] += matrix * ((1f - num) * lerp);
+					// the remainder (1 - totalWeight) scaled by its own weight. With weights 0.5
+					// and 1, the first adds 0.5 and the second adds 0.5.
+					skinCache[j] += matrix * ((1f - totalWeight) * lerp);
 				}
 			}
-			num += (1f - num) * lerp;
-			if (num >= 1f)
+			totalWeight += (1f - totalWeight) * lerp;
+			if (totalWeight >= 1f)
 			{
 				break;
 			}
 		}
 		// Renormalises when the total weight stays under 1, for example during fades. If every
-		// play skipped or had zero weight, num is 0 here and the last play's pose stands.
-		if (num != 1f && num != 0f)
+		// play skipped or had zero weight, it is 0 here and the last play's pose stands.
+		if (totalWeight != 1f && totalWeight != 0f)
 		{
 			for (int k = 0; k < skinCache.Length; k++)
 			{
-				skinCache[k] /= num;
+				skinCache[k] /= totalWeight;
 			}
 		}
 		// Parents are composed in place, so BoneParents must list each parent at a lower index
 		// than its child; root bones attach to the world matrix.
-		for (int num4 = 0; num4 < skinCache.Length; num4++)
+		for (int bone = 0; bone < skinCache.Length; bone++)
 		{
-			int num5 = animation.BoneParents[num4];
-			skinCache[num4] = skinCache[num4] * ((num5 >= 0) ? skinCache[num5] : world);
+			int parent = animation.BoneParents[bone];
+			skinCache[bone] = skinCache[bone] * ((parent >= 0) ? skinCache[parent] : world);
 		}
 		for (int l = 0; l < skinCache.Length; l++)
 		{
@@ -269,7 +269,7 @@ public class AnimationPlayer
 			}
 		}
 		// Completion is true only on the step that first crosses Duration.
-		bool flag = seek < anim.Duration && anim.Seek >= anim.Duration;
+		bool completed = seek < anim.Duration && anim.Seek >= anim.Duration;
 		switch (anim.PlayMode)
 		{
 			case AnimationState.PlayModeE.Once:
@@ -300,7 +300,7 @@ public class AnimationPlayer
 				}
 		}
 		AnimationState animationState = anim.AnimationState;
-		if (flag)
+		if (completed)
 		{
 			animationState.PlayCount++;
 			animationState.LoopCount++;
@@ -309,7 +309,7 @@ public class AnimationPlayer
 				animationState.OnComplete(anim);
 			}
 		}
-		return flag;
+		return completed;
 	}
 
 	/// <summary>
@@ -318,18 +318,17 @@ public class AnimationPlayer
 	/// </summary>
 	public Matrix GetBoneTransform(string boneName)
 	{
-		int num = -1;
+		int index = -1;
 		for (int i = 0; i < animation.BoneNames.Length; i++)
 		{
 			if (boneName == animation.BoneNames[i])
 			{
-				num = i;
+				index = i;
 			}
 		}
-		if (num >= 0)
+		if (index >= 0)
 		{
-			Matrix m = skinCache[num];
-			return m;
+			return skinCache[index];
 		}
 		return Matrix.Identity;
 	}

@@ -83,18 +83,17 @@ namespace Microsoft.Xna.Framework.Input
             {
                 Performance performance = performances[i];
 
-                // Despite its name, this flag is true when any touch is still pressing or holding,
-                // and only then does the gesture run.
-                bool allReleasing = false;
+                // The gesture runs only while a touch is still pressing or holding.
+                bool anyActive = false;
                 for (int j = 0; j < performance.Touches.Count; j++)
                 {
                     Performance.TouchState state = performance.Touches[j].TouchState;
 
                     if (state == Performance.TouchState.Pressing || state == Performance.TouchState.Holding)
-                        allReleasing = true;
+                        anyActive = true;
                 }
 
-                if (allReleasing)
+                if (anyActive)
                 {
                     // Runs at most twice: if there was no gesture, the second pass looks one up
                     // again so a gesture added since can take over.

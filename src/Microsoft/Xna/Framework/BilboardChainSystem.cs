@@ -447,15 +447,15 @@ namespace Microsoft.Xna.Framework
                             Vector3 iPos = nodes[c, k].Position + (nodes[c, k].Velocity * timeOffset) +
                                             (Gravity * timeOffset * timeOffset / 2f);
 
-                            Vector3 next2 = iPos;
+                            Vector3 nextPosition = iPos;
 
-                            // The newest node has no successor, so next2 stays at its own
+                            // The newest node has no successor, so nextPosition stays at its own
                             // position.
                             if (next != lastNode)
                             {
                                 float timeOffset2 = currentTime - nodes[c, next].TimeCreated;
 
-                                next2 = nodes[c, next].Position + (nodes[c, next].Velocity * timeOffset2) +
+                                nextPosition = nodes[c, next].Position + (nodes[c, next].Velocity * timeOffset2) +
                                             (Gravity * timeOffset2 * timeOffset2 / 2f);
                             }
 
@@ -465,8 +465,8 @@ namespace Microsoft.Xna.Framework
                                 // Find the previous node
                                 int prev = (k == 0 ? nodesCount - 1 : k - 1);
 
-                                float durIter = nodes[c, prev].TimeCreated + Duration;
-                                float durIter2 = nodes[c, k].TimeCreated + Duration;
+                                float prevExpiry = nodes[c, prev].TimeCreated + Duration;
+                                float expiry = nodes[c, k].TimeCreated + Duration;
 
                                 // Cache the new position
                                 startPosition = iPos;
@@ -475,16 +475,16 @@ namespace Microsoft.Xna.Framework
                                 //  don't look odd or twitch at all.  This encorces the 'fiction' 
                                 //  that, in the past, the chain was emitting the first few afterimages at the
                                 //  same initial position, rather than a chronological stream.
-                                if (currentTime > durIter)
+                                if (currentTime > prevExpiry)
                                 {
                                     // Once the previous slot's time plus Duration has passed, the
                                     // oldest node slides towards the next one. Mid-way between the
                                     // two expiry times the weight is 0.5, and at its own expiry it
-                                    // reaches next2, so the tail retracts smoothly instead of
+                                    // reaches nextPosition, so the tail retracts smoothly instead of
                                     // jumping.
                                     iPos
-                                        = Vector3.Lerp(next2, iPos,
-                                                       (durIter2 - currentTime) / (durIter2 - durIter));
+                                        = Vector3.Lerp(nextPosition, iPos,
+                                                       (expiry - currentTime) / (expiry - prevExpiry));
 
                                 }
                             }
@@ -502,7 +502,7 @@ namespace Microsoft.Xna.Framework
                                     {
                                         // Keeps the dimmer of the position fade and the age fade;
                                         // alpha 0.5, half of Duration, gives 1.
-                                        fadeFac = (float)Math.Min(fadeFac, (alpha * (1 - alpha)) / 0.5f / 0.5f);
+                                        fadeFac = Math.Min(fadeFac, (alpha * (1 - alpha)) / 0.5f / 0.5f);
                                     }
                                     break;
                                 case FadeModes.Start:
@@ -526,7 +526,7 @@ namespace Microsoft.Xna.Framework
                             Color nodeCol = nodes[c, k].Colour * fadeFac;
 
                             // work out the facing direction
-                            Vector3 vPerp = Vector3.Normalize(Vector3.Cross(next2 - startPosition,
+                            Vector3 vPerp = Vector3.Normalize(Vector3.Cross(nextPosition - startPosition,
                                 (Orientation.M44 != 0) ? invView.Forward : iPos - invView.Translation));
 
                             vPerp = vPerp * nodes[c, k].Size * Width;
@@ -664,10 +664,10 @@ namespace Microsoft.Xna.Framework
             int prevLastNode = chains[chainId].LastNode;
 
             // Wraps within the ring, e.g. slot 7 moves on to 0 when NODECOUNT is 8.
-            int newLasNode = prevLastNode + 1;
+            int newLastNode = prevLastNode + 1;
 
-            if (newLasNode >= BilboardChainSystem.NODECOUNT)
-                newLasNode -= BilboardChainSystem.NODECOUNT;
+            if (newLastNode >= BilboardChainSystem.NODECOUNT)
+                newLastNode -= BilboardChainSystem.NODECOUNT;
 
             nodes[chainId, prevLastNode].Position = position;
             nodes[chainId, prevLastNode].Velocity = velocity;
@@ -675,11 +675,11 @@ namespace Microsoft.Xna.Framework
             nodes[chainId, prevLastNode].Colour = col;
             nodes[chainId, prevLastNode].Size = size;
 
-            chains[chainId].LastNode = newLasNode;
+            chains[chainId].LastNode = newLastNode;
 
             // Once the ring is full the oldest node is dropped so FirstNode never equals LastNode
             // for a non-empty chain.
-            if (chains[chainId].FirstNode == newLasNode)
+            if (chains[chainId].FirstNode == newLastNode)
             {
                 chains[chainId].FirstNode++;
                 if (chains[chainId].FirstNode >= BilboardChainSystem.NODECOUNT)

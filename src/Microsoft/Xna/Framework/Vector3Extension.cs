@@ -48,7 +48,7 @@ namespace Microsoft.Xna.Framework
             if (pnt.X >= max_x) max_x = pnt.X + 1;
             if (pnt.Y < min_y) min_y = pnt.Y;
             if (pnt.Y >= max_y) max_y = pnt.Y + 1;
-            return new Rectangle((int)min_x, (int)min_y, (int)max_x - (int)min_x, (int)max_y - (int)min_y);
+            return new Rectangle(min_x, min_y, max_x - min_x, max_y - min_y);
         }
         public static Point Add(this Point a, Point b)
         {
