@@ -38,11 +38,11 @@ namespace ObmeZa.Util
             var request = WebRequest.Create(new Uri(address, UriKind.Absolute)) as HttpWebRequest;
             // The response and every message box arrive on callbacks, so nothing here blocks the
             // caller; any failure, including a missing "messages" element, is swallowed silently.
-            request.BeginGetResponse(hv =>
+            request.BeginGetResponse(ar =>
             {
                 try
                 {
-                    var response = request.EndGetResponse(hv);
+                    var response = request.EndGetResponse(ar);
                     using (Stream stream = response.GetResponseStream())
                     {
                         var doc = XDocument.Load(stream);
@@ -87,15 +87,15 @@ namespace ObmeZa.Util
                                 // current one.
                                 var buttons = m < messages.Length - 1 ? new[] { "dismiss", "dismiss all" } : new[] { "dismiss" };
 
-                                var showMessage = Guide.BeginShowMessageBox(
+                                Guide.BeginShowMessageBox(
                                     msgTitle != null ? msgTitle.Value : "Developer Message", msg.Value,
                                     buttons, 0, MessageBoxIcon.Alert,
-                                    ar =>
+                                    boxResult =>
                                     {
                                         markSeen();
                                         // A null result, such as the box being closed by the back
                                         // button, counts as "dismiss all".
-                                        switch (Guide.EndShowMessageBox(ar) ?? 1)
+                                        switch (Guide.EndShowMessageBox(boxResult) ?? 1)
                                         {
                                             case 1: cancelMessages = true; break;
                                             case 0: break;

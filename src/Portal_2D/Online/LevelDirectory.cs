@@ -242,7 +242,7 @@ namespace Portal_2D.Online
                             if (auth >= 0) entry.Author = GetAuthor(auth);
                             if (levels != null && !levels.Contains(entry))
                             {
-                                levelChanges |= true;
+                                levelChanges = true;
                                 levels.Add(entry);
                             }
                         }

@@ -64,7 +64,7 @@ namespace Portal_2D.Online
                                             downFile = localDate != date;
                                         }
                                     }
-                                    catch (Exception e)
+                                    catch
                                     {
                                     }
                                 }
@@ -103,7 +103,7 @@ namespace Portal_2D.Online
                         writer.Write(-1L);
                         rstream.CopyTo(local);
                         local.Position = 0;
-                        writer.Write((long)date);
+                        writer.Write(date);
                         if (OnNewLevel != null)
                             OnNewLevel(levelPath);
                     }
