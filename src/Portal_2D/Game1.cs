@@ -58,8 +58,8 @@ namespace Portal_2D
             CameraManager cmgr = new CameraManager(smgr);
             this.Components.Add(cmgr);
             // Add the menu state
-            SMenu kekens = new SMenu();
-            StateManager.PushState(kekens);
+            SMenu menu = new SMenu();
+            StateManager.PushState(menu);
             // Add the state manager at the very end
             // This will cause it to get updated last, and drawn first
             this.Components.Add(smgr);

@@ -103,11 +103,11 @@ namespace Portal_2D {
 
 				// '|' looks for a wall along X and '-' along Z; the portal is placed against a
 				// solid neighbour, facing away from it.
-				Point pondDir = (c == '|') ? new Point(1, 0) : new Point(0, 1);
+				Point axis = (c == '|') ? new Point(1, 0) : new Point(0, 1);
 				// Both sides are tested and the later solid side wins, so with walls on both sides
 				// the portal faces away from the negative side.
 				for (int i = 0; i < 2; i++) {
-					Point dir = pondDir; if (i == 1) { dir.X *= -1; dir.Y *= -1; }
+					Point dir = axis; if (i == 1) { dir.X *= -1; dir.Y *= -1; }
 
 					if (IsSolid(tx + dir.X, ty + dir.Y)) {
 						Vector3 normal = new Vector3(-dir.X, 0, -dir.Y);
@@ -211,10 +211,7 @@ namespace Portal_2D {
 			for (int y = 0; y < lines.Count; y++) {
 				string line = lines[y];
 				for (int x = 0; x < Tiles.GetLength(0); x++) {
-
-					int lx = x, ly = y;
-					char lc = line[x];
-					AddObjectForTemplate(lx, ly, lc, obj => {
+					AddObjectForTemplate(x, y, line[x], obj => {
 						// Every Player spawned from the level gets the portal_gun setting, which
 						// defaults to true.
 						if (obj is Player) (obj as Player).EnableGun = enablePortalGun;
@@ -402,7 +399,7 @@ namespace Portal_2D {
 						if (t.SolidOverride) ao = 0.8f;
 						// Each of the four tiles adds up to a quarter of its height above pos.Y,
 						// so four tiles one unit higher give full shade.
-						addAO += (float)Math.Max(ao - pos.Y, 0) / 4f;
+						addAO += Math.Max(ao - pos.Y, 0) / 4f;
 					}
 				}
 			}
@@ -466,7 +463,7 @@ namespace Portal_2D {
 		/// </summary>
 		class MeshCache {
 			VertexBuffer vertBuffer;
-			IndexBuffer indBufffer;
+			IndexBuffer indBuffer;
 			public int usedVerts;
 			public int usedInds;
 			public Effect lastUsedEffect;
@@ -489,7 +486,7 @@ namespace Portal_2D {
 				level = _level;
 				needsFullRefresh = true;
 				vertBuffer = new VertexBuffer(_level.GraphicsDevice, typeof(VertexPositionColorTexture), vertCache.Length, BufferUsage.WriteOnly);
-				indBufffer = new IndexBuffer(_level.GraphicsDevice, IndexElementSize.SixteenBits, indCache.Length, BufferUsage.WriteOnly);
+				indBuffer = new IndexBuffer(_level.GraphicsDevice, IndexElementSize.SixteenBits, indCache.Length, BufferUsage.WriteOnly);
 			}
 
 			public void Unload() {
@@ -497,9 +494,9 @@ namespace Portal_2D {
 					vertBuffer.Dispose();
 					vertBuffer = null;
 				}
-				if (indBufffer != null) {
-					indBufffer.Dispose();
-					indBufffer = null;
+				if (indBuffer != null) {
+					indBuffer.Dispose();
+					indBuffer = null;
 				}
 			}
 
@@ -539,13 +536,13 @@ namespace Portal_2D {
 				GraphicsDevice device = level.GraphicsDevice;
 				// Buffers are uploaded only when positions were rebuilt or vertex colours changed.
 				if (vertsDirty) vertBuffer.SetData(vertCache, 0, usedVerts);
-				if (indsDirty) indBufffer.SetData(indCache, 0, usedInds);
+				if (indsDirty) indBuffer.SetData(indCache, 0, usedInds);
 
 				Renderer.SetEffectStates(lastUsedEffect, false);
 				lastUsedEffect.CurrentTechnique.Passes[0].Apply();
 
 				device.SetVertexBuffer(vertBuffer);
-				device.Indices = indBufffer;
+				device.Indices = indBuffer;
 				device.BlendState = BlendState.AlphaBlend;
 				device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, usedVerts, 0, usedInds / 3);
 				needsFullRefresh = false;

@@ -46,7 +46,7 @@ namespace Portal_2D
             {
                 // Eases 30% of the way toward the target each frame; the target stays 1 until
                 // slideFor falls below 0.5, then ramps down to 0.
-                if (Settings.EnableSounds) slideSound.Volume = MathHelper.Lerp(slideSound.Volume, (float)System.Math.Min(slideFor * 2, 1), 0.3f);
+                if (Settings.EnableSounds) slideSound.Volume = MathHelper.Lerp(slideSound.Volume, System.Math.Min(slideFor * 2, 1), 0.3f);
                 else slideSound.Volume = 0;
             }
             slideFor -= gameTime.ElapsedSeconds();

@@ -350,7 +350,7 @@ namespace Portal_2D
         // Update
         public override void Update(GameTime gameTime)
         {
-            float elapsedTime = (float)gameTime.ElapsedSeconds();
+            float elapsedTime = gameTime.ElapsedSeconds();
 
             if (Level != null)
                 CompleteTime += elapsedTime;
@@ -683,7 +683,6 @@ namespace Portal_2D
                         tileAt.Template != null && tileAt.Template.Solid)
                     {
                         Vector3 center = new Vector3(xx, 0, zz);
-                        var bb = new BoundingBox(center - Vector3.One * 0.5f, center - Vector3.One * 0.5f);
 
                         // The 1e-4 margin keeps a box that is exactly touching a tile from
                         // counting as an overlap.
@@ -764,7 +763,6 @@ namespace Portal_2D
                 if (obj is Block && obj.Translation != pos)
                 {
                     var tAt = obj.Translation;
-                    var bb = new BoundingBox(tAt - Vector3.One * 0.5f, tAt - Vector3.One * 0.5f);
                     if (tAt.X - 0.5f < end.X - 1e-4f &&
                         tAt.Z - 0.5f < end.Z - 1e-4f &&
                         tAt.X + 0.5f > start.X + 1e-4f &&

@@ -28,8 +28,7 @@ namespace Portal_2D.Buffers
         /// </summary>
         public bool KeyPressed(Keys key)
         {
-            var now = Now;
-            if (now.IsKeyDown(key))
+            if (Now.IsKeyDown(key))
                 return Then.IsKeyUp(key);
 
             return false;
@@ -40,8 +39,7 @@ namespace Portal_2D.Buffers
         /// </summary>
         public bool KeyReleased(Keys key)
         {
-            var now = Now;
-            if (now.IsKeyUp(key))
+            if (Now.IsKeyUp(key))
                 return Then.IsKeyDown(key);
 
             return false;

@@ -11,8 +11,7 @@ namespace Portal_2D.Objects
         }
         public override void Draw(GameTime gameTime)
         {
-            Matrix world = DrawTransform;
-			Renderer.DrawModel(base.Game.Content.Load<Model>("Block"), this.FallModifier() * world);
+			Renderer.DrawModel(base.Game.Content.Load<Model>("Block"), this.FallModifier() * DrawTransform);
 			base.Draw(gameTime);
         }
     }

@@ -78,18 +78,18 @@ namespace Portal_2D.Objects
                 GameObject go = World.Objects[i];
                 Vector3 goXZ = go.Translation;
                 // Height is dropped so only ground-plane distance counts.
-                goXZ.Y = goXZ.Y * 0.0f;
+                goXZ.Y = 0.0f;
                 if (go is Laser && go != this)
                 {
                     // Within a laser's reach along X, the nearest point on the beam is used,
                     // making the whole beam block, not just its emitter.
-                    if (newPosition.X > goXZ.X && newPosition.X < goXZ.X + ((float)(go as Laser).ReachDistance))
+                    if (newPosition.X > goXZ.X && newPosition.X < goXZ.X + (go as Laser).ReachDistance)
                         goXZ.X = newPosition.X;
                     // Beam radius is 0.6 squared, while movable objects use 0.2 squared.
                     if (Vector3.DistanceSquared(goXZ, newPosition) < 0.36f)
                         onFind(go);
                 }
-                if (go is MoveableObject && go != this && Vector3.DistanceSquared(goXZ, newPosition) < 0.040000003f)
+                if (go is MoveableObject && go != this && Vector3.DistanceSquared(goXZ, newPosition) < 0.2f * 0.2f)
                     onFind(go as MoveableObject);
             }
         }
@@ -106,17 +106,17 @@ namespace Portal_2D.Objects
             {
                 GameObject go = World.Objects[i];
                 Vector3 goXZ = go.Translation;
-                goXZ.Y = goXZ.Y * 0.0f;
+                goXZ.Y = 0.0f;
                 if (go is Laser && go != this)
                 {
-                    if (newPosition.X > goXZ.X && newPosition.X < goXZ.X + ((float)(go as Laser).ReachDistance))
+                    if (newPosition.X > goXZ.X && newPosition.X < goXZ.X + (go as Laser).ReachDistance)
                         goXZ.X = newPosition.X;
                     if (Vector3.DistanceSquared(goXZ, newPosition) < 0.36f)
                         ret = go;
                 }
                 // A movable object wins over a laser and returns at once; a laser is only the
                 // fallback.
-                if (go is MoveableObject && go != this && Vector3.DistanceSquared(goXZ, newPosition) < 0.040000003f)
+                if (go is MoveableObject && go != this && Vector3.DistanceSquared(goXZ, newPosition) < 0.2f * 0.2f)
                     return go as MoveableObject;
             }
             return ret;

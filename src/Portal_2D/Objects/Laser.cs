@@ -97,21 +97,20 @@ namespace Portal_2D.Objects
         {
             if (laserChain.IsValid)
             {
-                Matrix toAbs = Transform;
-                Vector3 abs = Vector3.Transform(toAbs.Translation, Renderer.World);
+                Vector3 abs = Vector3.Transform(Transform.Translation, Renderer.World);
                 Vector3 forward = Vector3.TransformNormal(Transform.Forward, Renderer.World);
 
-                BilboardChainSystem.Node temp = laserChain.GetNode(0);
-                temp.Position = abs;
-                laserChain.SetNode(0, ref temp);
-                temp.Position = abs + forward * .2f;
-                laserChain.SetNode(1, ref temp);
+                BilboardChainSystem.Node node = laserChain.GetNode(0);
+                node.Position = abs;
+                laserChain.SetNode(0, ref node);
+                node.Position = abs + forward * .2f;
+                laserChain.SetNode(1, ref node);
                 // The end stub is measured back from the tip, so its size stays 0.2 as the length
                 // changes.
-                temp.Position = abs + forward * (reachDist - .2f);
-                laserChain.SetNode(2, ref temp);
-                temp.Position = abs + forward * reachDist;
-                laserChain.SetNode(3, ref temp);
+                node.Position = abs + forward * (reachDist - .2f);
+                laserChain.SetNode(2, ref node);
+                node.Position = abs + forward * reachDist;
+                laserChain.SetNode(3, ref node);
             }
 
             // Large jumps are cut to half a tile, and the rest is grown at one tile per second.

@@ -72,11 +72,10 @@ namespace Portal_2D.Objects
 				if (this.World != null)
 				{
 					bool rightKind = false;
-					var plevel = this.World;
 					int x, y;
-					plevel.WorldToSector(Translation, out x, out y);
+					World.WorldToSector(Translation, out x, out y);
 
-					var tile = plevel.Level.GetTileAt(x, y);
+					var tile = World.Level.GetTileAt(x, y);
 					if (tile != null && tile.Template != null && tile.Template.Fillable)
 						rightKind = (tile.Template.Char != 'O');
 
@@ -116,16 +115,16 @@ namespace Portal_2D.Objects
 				float deltaMag = delta.Length();
 				delta /= deltaMag;
 
-				var drawing = Vector3.Dot(newPos - DrawPosition, delta);
+				var remaining = Vector3.Dot(newPos - DrawPosition, delta);
 				// When the segment cannot be finished this frame, it advances partway and stops
 				// processing later segments.
-				if (timeLeft < drawing)
+				if (timeLeft < remaining)
 				{
 					drawPosition.Translation += delta * timeLeft;
 					break;
 				}
 
-				timeLeft -= drawing;
+				timeLeft -= remaining;
 				movementsToApply.RemoveAt(i--);
 
 				if (movementsToApply.Count > 0)
@@ -239,7 +238,7 @@ namespace Portal_2D.Objects
 
 			bool loaded = this.World != null;
 
-			var plevel = this.World;
+			var world = this.World;
 			// Pushes any blocking block first, using the direction as it comes out of the movement
 			// transform.
 			var obj = GetObjectBlocking(movement) as MoveableObject;
@@ -280,7 +279,7 @@ namespace Portal_2D.Objects
 			);
 
 			if (loaded)
-				Load(plevel);
+				Load(world);
 		}
 	}
 }

@@ -69,12 +69,12 @@ namespace Portal_2D.Objects
                         int tx, ty;
                         World.WorldToSector(Vector3.Transform(Translation, moveTransform), out tx, out ty);
 
-                        int tx2, ty2;
-                        World.WorldToSector(World.Player.Translation, out tx2, out ty2);
+                        int playerX, playerY;
+                        World.WorldToSector(World.Player.Translation, out playerX, out playerY);
 
                         // Holds still while the target tile is the player's, yet counts as not
                         // blocked, so it waits instead of turning.
-                        if (tx != tx2 || ty != ty2)
+                        if (tx != playerX || ty != playerY)
                         {
                             if (CanMove(Forward.XZ(), false))
                             {
@@ -104,11 +104,9 @@ namespace Portal_2D.Objects
 
         public override void Draw(GameTime gameTime)
         {
-            Matrix drawTransform = DrawTransform;
-
             if (robotMesh != null)
             {
-                Renderer.PushWorld(FallModifier() * drawTransform);
+                Renderer.PushWorld(FallModifier() * DrawTransform);
                 Renderer.DrawMesh(robotMesh);
                 Renderer.PopWorld();
             }

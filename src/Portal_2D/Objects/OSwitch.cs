@@ -61,7 +61,7 @@ namespace Portal_2D.Objects
         #region Update
         public override void Update(GameTime gameTime)
         {
-            bool btn = false;
+            bool pressed = false;
 
             for( int i = 0; i < World.Objects.Count; i++ )
             {
@@ -74,14 +74,14 @@ namespace Portal_2D.Objects
                 // presses the button; height is ignored.
                 if( Vector2.DistanceSquared( obj.Translation.XZ( ), Translation.XZ( ) ) < 0.25f )        // Magic number
                 {
-                    btn = true;
+                    pressed = true;
                     break;
                 }
             }
 
             // Doors are toggled, not set, so a press and a release each flip them; two switches on
             // one link flip the same doors twice.
-            if( btn != oldState )
+            if( pressed != oldState )
             {
                 // Inform all links
                 for( int i = 0; i < World.Objects.Count; i++ )
@@ -92,7 +92,7 @@ namespace Portal_2D.Objects
                         ( obj as ODoor ).ShouldBeClosed = !( obj as ODoor ).ShouldBeClosed;
                 }
 
-                oldState = btn;
+                oldState = pressed;
             }
 
             base.Update(gameTime);

@@ -237,10 +237,10 @@ namespace Portal_2D.Objects
 				float move = gameTime.ElapsedSeconds() * 1.0f;
 
 				Vector3 forceMove = new Vector3(ForceMove.X, 0, ForceMove.Y);
-				float ForceLength = forceMove.Length();
-				if (move > ForceLength) move = ForceLength;
-				Translation += forceMove * move / ForceLength;
-				ForceMove -= ForceMove * move / ForceLength;
+				float forceLength = forceMove.Length();
+				if (move > forceLength) move = forceLength;
+				Translation += forceMove * move / forceLength;
+				ForceMove -= ForceMove * move / forceLength;
 				
 				Velocity = Vector2.Zero;
 			}
@@ -378,7 +378,7 @@ namespace Portal_2D.Objects
 
 				// The aim ray only stops on PortalWall tiles within 15 units. If it hits none, the
 				// beam is drawn 15 units along the facing.
-				if (World.Level.CastRay(gunPos, gunPos + Vector3.Normalize(new Vector3(ShootVector.X, 0, ShootVector.Y)) * 15, out hitNormal, out hitPos, (Tile tile, int tx, int ty) => tile != null && tile.Template != null && tile.Template.PortalWall) == null)
+				if (World.Level.CastRay(gunPos, gunPos + Vector3.Normalize(shootVec) * 15, out hitNormal, out hitPos, (Tile tile, int tx, int ty) => tile != null && tile.Template != null && tile.Template.PortalWall) == null)
 					hitPos = gunPos + Transform.Forward * 15;
 
 				// The chain is created with four nodes because the code below writes indices 0 to
@@ -513,11 +513,11 @@ namespace Portal_2D.Objects
 					var pushPoint = enteringPortal.Translation + normal * 0.5f;
 					var backNormal = -normal;
 
-					var tx = World.GetMovementTransform(pushPoint, backNormal);
+					var pushTransform = World.GetMovementTransform(pushPoint, backNormal);
 
-					var antiPushPoint = Vector3.Transform(pushPoint + normal, tx);
+					var antiPushPoint = Vector3.Transform(pushPoint + normal, pushTransform);
 
-					var pushPointT = Vector3.Transform(pushPoint, tx);
+					var pushPointT = Vector3.Transform(pushPoint, pushTransform);
 
 					int ptx, pty;
 
@@ -536,7 +536,7 @@ namespace Portal_2D.Objects
 						
 						// The knockback is computed on the exit side and mapped back into this
 						// side's frame with the inverse transform.
-						var localKnockback = Vector3.TransformNormal(new Vector3(dir.X, 0, dir.Y), Matrix.Invert(tx));
+						var localKnockback = Vector3.TransformNormal(new Vector3(dir.X, 0, dir.Y), Matrix.Invert(pushTransform));
 
 						Knockback = localKnockback.XZ();
 						
@@ -548,11 +548,11 @@ namespace Portal_2D.Objects
 					}
 					else if (blocking is MoveableObject)
 					{
-						var portalNormal = blocking as MoveableObject;
+						var block = blocking as MoveableObject;
 
-						Vector3 pullSpot = Vector3.TransformNormal(backNormal, tx);
+						Vector3 pullSpot = Vector3.TransformNormal(backNormal, pushTransform);
 						
-						if (!portalNormal.CanMove(pullSpot.XZ(), true))
+						if (!block.CanMove(pullSpot.XZ(), true))
 							move = false;
 						else
 						{
@@ -571,8 +571,8 @@ namespace Portal_2D.Objects
 							{
 								move = true;
 
-								portalNormal.Move(pullSpot.XZ());
-								ForceMove = backNormal.XZ() * (1 * 1.0f);
+								block.Move(pullSpot.XZ());
+								ForceMove = backNormal.XZ();
 								
 								PlaySlideSound();
 							}
@@ -641,7 +641,7 @@ namespace Portal_2D.Objects
 						}
 						else if (World.PushAnyBlocks(transform.Translation, sign * axis, new Vector3(PortalReachDist, 0.3f, PortalReachDist)))
 						{
-							ForceMove += sign * axis.XZ() * (1 * 1.0f);
+							ForceMove += sign * axis.XZ();
 							
 							PlaySlideSound();
 						}

@@ -41,7 +41,7 @@ public class Portal : GameObject
 	/// <summary>
 	/// The partner is the last opened portal with the same LinkId, not necessarily a unique one.
 	/// </summary>
-	public Portal DestinationPortal => World.Objects.LastOrDefault((GameObject o2) => o2 is Portal && (o2 as Portal).Opened && o2 != this && (o2 as Portal).LinkId == LinkId) as Portal;
+	public Portal DestinationPortal => World.Objects.LastOrDefault((GameObject o) => o is Portal && (o as Portal).Opened && o != this && (o as Portal).LinkId == LinkId) as Portal;
 
 	private static DepthStencilState depthWriteOnly;
 
@@ -67,8 +67,8 @@ public class Portal : GameObject
 		if (cutoutMesh == null)
 		{
 			cutoutMesh = TileTemplate.GetLevelMesh("portal_cutout");
-			((cutoutMesh.Effects[0] as BasicEffect)).DiffuseColor = Vector3.Zero;
-			((cutoutMesh.Effects[0] as BasicEffect)).Alpha = 0.2f;
+			(cutoutMesh.Effects[0] as BasicEffect).DiffuseColor = Vector3.Zero;
+			(cutoutMesh.Effects[0] as BasicEffect).Alpha = 0.2f;
 		}
 		if (depthWriteOnly == null)
 		{
@@ -94,7 +94,7 @@ public class Portal : GameObject
 		if (!Opened && World.Level != null)
 		{
 			Vector3 translation = Translation;
-			Vector3 vector = translation + new Vector3(Velocity.X, 0f, Velocity.Y) * gameTime.ElapsedSeconds();
+			Vector3 target = translation + new Vector3(Velocity.X, 0f, Velocity.Y) * gameTime.ElapsedSeconds();
 			// Door tiles block the shot only while no open door sits in that sector; other tiles
 			// block only if they are portal walls.
 			Level.IncludeDel includeTile = delegate(Tile tile, int tx, int ty) {
@@ -104,10 +104,10 @@ public class Portal : GameObject
 							{
 								if (World.Objects[i] is ODoor && !(World.Objects[i] as ODoor).IsClosed)
 								{
-									int num;
-									int num2;
-									World.WorldToSector((World.Objects[i] as ODoor).Translation, out num, out num2);
-									if (num == tx && num2 == ty)
+									int doorX;
+									int doorY;
+									World.WorldToSector((World.Objects[i] as ODoor).Translation, out doorX, out doorY);
+									if (doorX == tx && doorY == ty)
 									{
 										return false;
 									}
@@ -121,7 +121,7 @@ public class Portal : GameObject
 						}
 			};
 
-			Tile tile = World.Level.CastRay(translation, vector, out var normal, out var hit, includeTile);
+			Tile tile = World.Level.CastRay(translation, target, out var normal, out var hit, includeTile);
 			if (tile != null && tile.Template != null && tile.Template.PortalNoStick)
 			{
 				if (Settings.EnableSounds)
@@ -140,16 +140,16 @@ public class Portal : GameObject
 				Velocity = Vector2.Zero;
 				// Snaps the hit to the whole-unit grid along the wall, then pushes it back onto
 				// the wall plane along the normal. Only the in-plane position snaps.
-				Vector3 vector2 = new Vector3((float)System.Math.Round(hit.X), hit.Y, (float)System.Math.Round(hit.Z));
-				vector2 += normal * Vector3.Dot(hit - vector2, normal);
-				Transform = Matrix.CreateWorld(vector2, normal, Vector3.Up);
+				Vector3 position = new Vector3((float)System.Math.Round(hit.X), hit.Y, (float)System.Math.Round(hit.Z));
+				position += normal * Vector3.Dot(hit - position, normal);
+				Transform = Matrix.CreateWorld(position, normal, Vector3.Up);
 				int sideFromDirection = Tile.GetSideFromDirection(normal);
 				// Marks that tile face as open so the wall there can be passed through.
 				tile.IsOpen[sideFromDirection] = true;
 			}
 			else
 			{
-				Translation = vector;
+				Translation = target;
 			}
 		}
 		base.Update(gameTime);
@@ -207,10 +207,10 @@ public class Portal : GameObject
 					{
 						continue;
 					}
-					Vector3 vector = gameObject.Translation - transform.Translation;
-					float num = Vector3.Dot(vector, transform.Right);
-					float num2 = Vector3.Dot(vector, transform.Forward);
-					if (System.Math.Abs(num) < 0.1f && num2 > 0f && num2 <= 0.501f)
+					Vector3 offset = gameObject.Translation - transform.Translation;
+					float side = Vector3.Dot(offset, transform.Right);
+					float depth = Vector3.Dot(offset, transform.Forward);
+					if (System.Math.Abs(side) < 0.1f && depth > 0f && depth <= 0.501f)
 					{
 						(gameObject as OGrinder).PreDraw(gameTime);
 					}
@@ -239,15 +239,15 @@ public class Portal : GameObject
 					{
 						continue;
 					}
-					Vector3 vector2 = gameObject2.Translation;
+					Vector3 position = gameObject2.Translation;
 					if (gameObject2 is MoveableObject)
 					{
-						vector2 = (gameObject2 as MoveableObject).DrawPosition;
+						position = (gameObject2 as MoveableObject).DrawPosition;
 					}
-					Vector3 vector3 = vector2 - transform.Translation;
-					float num3 = Vector3.Dot(vector3, transform.Right);
-					float num4 = Vector3.Dot(vector3, transform.Forward);
-					if (System.Math.Abs(num3) < 0.1f && num4 > 0f && num4 <= 0.501f)
+					Vector3 offset = position - transform.Translation;
+					float side = Vector3.Dot(offset, transform.Right);
+					float depth = Vector3.Dot(offset, transform.Forward);
+					if (System.Math.Abs(side) < 0.1f && depth > 0f && depth <= 0.501f)
 					{
 						if (gameObject2 is Player)
 						{
@@ -275,32 +275,32 @@ public class Portal : GameObject
 			// Advances a fixed 1/60 per draw, not real time, so the particle spin depends on frame
 			// rate.
 			oldPartRot += 1f / 60f;
-			float num5 = oldPartRot * 60f / 3.3f * MathHelper.Pi;
+			float angle = oldPartRot * 60f / 3.3f * MathHelper.Pi;
 			Matrix matrix = Transform * Renderer.World;
 			// Three spray points about 120 degrees apart circle an ellipse 0.3 wide and 0.45 tall
 			// around the portal centre.
 			for (int k = 0; k < 3; k++)
 			{
-				ParticleRef particleRef = World.GetParticleSystem("Particles/Spray").AddInstance(Vector3.Transform(new Vector3((float)System.Math.Cos(num5) * 0.3f, (float)System.Math.Sin(num5) * 0.45f + 0.2f, -0.03f), matrix));
+				ParticleRef particleRef = World.GetParticleSystem("Particles/Spray").AddInstance(Vector3.Transform(new Vector3((float)System.Math.Cos(angle) * 0.3f, (float)System.Math.Sin(angle) * 0.45f + 0.2f, -0.03f), matrix));
 				particleRef.Colour = LinkColour;
-				num5 += MathHelper.Pi * 0.66f;
+				angle += MathHelper.Pi * 0.66f;
 			}
 		}
 		else
 		{
 			Vector3 translation = Translation;
 			// Looks 0.2 s ahead so the stream can start splitting before the portal lands.
-			Vector3 vector4 = translation + new Vector3(Velocity.X, 0f, Velocity.Y) * 0.2f;
-			Tile tile = World.Level.CastRay(translation, vector4, out var normal, out var hit, delegate(Tile tile, int tx, int ty)
+			Vector3 target = translation + new Vector3(Velocity.X, 0f, Velocity.Y) * 0.2f;
+			Tile tile = World.Level.CastRay(translation, target, out var normal, out var hit, delegate(Tile tile, int tx, int ty)
 			{
 					return tile.Template.PortalWall;
 			});
 			if (tile != null)
 			{
-				Vector3 vector5 = new Vector3((float)System.Math.Round(hit.X), hit.Y, (float)System.Math.Round(hit.Z));
-				Vector3 value = Vector3.Cross(Vector3.Up, normal);
-				vector5 += normal * Vector3.Dot(hit - vector5, normal);
-				float num6 = Vector3.Dot(normal, translation - hit);
+				Vector3 position = new Vector3((float)System.Math.Round(hit.X), hit.Y, (float)System.Math.Round(hit.Z));
+				Vector3 along = Vector3.Cross(Vector3.Up, normal);
+				position += normal * Vector3.Dot(hit - position, normal);
+				float distance = Vector3.Dot(normal, translation - hit);
 				if (!streamLeft.IsValid)
 				{
 					// The left edge takes over the chain the flight trail used, so the trail joins
@@ -311,12 +311,11 @@ public class Portal : GameObject
 				{
 					streamRight = streamSystem.NewChain();
 				}
-				float num7 = expandLerp;
-				streamLeft.AddNode(Vector3.Transform(Vector3.Lerp(translation, vector5 - value * 0.3f, num7), Renderer.World), Vector3.Zero, 1f, LinkColour);
-				streamRight.AddNode(Vector3.Transform(Vector3.Lerp(translation, vector5 + value * 0.3f, num7), Renderer.World), Vector3.Zero, 1f, LinkColour);
+				streamLeft.AddNode(Vector3.Transform(Vector3.Lerp(translation, position - along * 0.3f, expandLerp), Renderer.World), Vector3.Zero, 1f, LinkColour);
+				streamRight.AddNode(Vector3.Transform(Vector3.Lerp(translation, position + along * 0.3f, expandLerp), Renderer.World), Vector3.Zero, 1f, LinkColour);
 				// Expansion grows as the remaining distance, measured in 0.2 s of closing speed,
 				// shrinks, with a 0.1 offset and a clamp to 0..1. It is applied on the next draw.
-				expandLerp = MathHelper.Clamp(1f - num6 / Vector2.Dot(Velocity, -normal.XZ()) / 0.2f - 0.1f, 0f, 1f);
+				expandLerp = MathHelper.Clamp(1f - distance / Vector2.Dot(Velocity, -normal.XZ()) / 0.2f - 0.1f, 0f, 1f);
 			}
 			else
 			{
