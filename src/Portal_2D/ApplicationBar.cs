@@ -178,7 +178,7 @@ namespace Portal_2D
                     // 300 gap (sqrt about 17.3) closes in about a third of a second, fast at first
                     // and slow near the end.
                     err = (float)Math.Pow(Math.Abs(err), 0.5);
-                    err -= (float)gameTime.ElapsedSeconds() * 50f;
+                    err -= gameTime.ElapsedSeconds() * 50f;
 
                     if (err < 0)
                         err = 0;
@@ -387,22 +387,22 @@ namespace Portal_2D
         void BeginTouch(Performance performance)
         {
             Rectangle barRect = BarRect;
-            Vector2 ClickPosition = performance.Touches[0].ClickPosition;
+            Vector2 clickPosition = performance.Touches[0].ClickPosition;
             
             holdingGrip = false;
-            if (BarRect.Contains(ClickPosition.ToPoint()) && ExpandSize > 0)
+            if (BarRect.Contains(clickPosition.ToPoint()) && ExpandSize > 0)
             {
-                bool expanded = false;
+                bool onGrip = false;
 
                 if (Orientation == OrientationE.Horizontal)
-                    expanded = ClickPosition.X > barRect.X + barRect.Width * 0.85f ||
-                               ClickPosition.X < barRect.X + barRect.Width * 0.15f;
+                    onGrip = clickPosition.X > barRect.X + barRect.Width * 0.85f ||
+                               clickPosition.X < barRect.X + barRect.Width * 0.15f;
                 else
-                    expanded = ClickPosition.Y > barRect.Y + barRect.Height * 0.85f ||
-                               ClickPosition.Y < barRect.Y + barRect.Height * 0.15f;
+                    onGrip = clickPosition.Y > barRect.Y + barRect.Height * 0.85f ||
+                               clickPosition.Y < barRect.Y + barRect.Height * 0.15f;
 
 
-                if (expanded)
+                if (onGrip)
                     holdingGrip = true;
             }
             
@@ -417,12 +417,12 @@ namespace Portal_2D
         {
             if( holdingGrip )
             {
-                float extraBarPR = Vector2.Dot( performance.Touches[ 0 ].Position - performance.Touches[ 0 ].OldPosition, OpenAxis );
+                float drag = Vector2.Dot( performance.Touches[ 0 ].Position - performance.Touches[ 0 ].OldPosition, OpenAxis );
                 
-                expandedSize -= extraBarPR;
+                expandedSize -= drag;
                 expandedSize = MathHelper.Clamp( expandedSize, 0f, ExpandSize );
                 // Low-pass filter of drag speed along OpenAxis, used on release to decide a flick.
-                dragDelta += ( extraBarPR - dragDelta ) * .1f;
+                dragDelta += ( drag - dragDelta ) * .1f;
             }
             else
                 Touch = performance.Touches[ 0 ].Position;
@@ -433,7 +433,7 @@ namespace Portal_2D
             Click = Vector2.Zero;
 
             Rectangle barRect = BarRect;
-            Vector2 ClickPosition = performance.Touches[ 0 ].Position;
+            Vector2 clickPosition = performance.Touches[ 0 ].Position;
 
             if (holdingGrip)
             {
@@ -458,7 +458,7 @@ namespace Portal_2D
                         float distFromCentre = 80 * (i + 0.5f - Icons.Count / 2f);
                         Vector2 drawPos = new Vector2(barRect.Center.X, barRect.Center.Y) + IconAxis * distFromCentre;
 
-                        float distsq = Vector2.DistanceSquared(drawPos, ClickPosition);
+                        float distsq = Vector2.DistanceSquared(drawPos, clickPosition);
 
                         // Takes the last icon within 40 pixels; icons 80 apart cannot overlap, so
                         // at most one matches.
@@ -472,7 +472,7 @@ namespace Portal_2D
                             Icons[closest].OnSelect(Icons[closest]);
                     }
                     else
-                        Click = ClickPosition;
+                        Click = clickPosition;
                 }
             }
 

@@ -224,10 +224,10 @@ namespace Portal_2D.States
 				if (World.levelInOutTimer >= 0) vt *= (float)(Math.Cos(World.levelInOutTimer * MathHelper.TwoPi) * 0.5 + 0.5);
 
 				var SB = Renderer.BeginSpriteBatch();
-				SB.Draw(Renderer.WhiteTexture, new Rectangle(0, (int)((float)Renderer.Height * (1f - vt)), Renderer.Width, (int)((float)Renderer.Height * vt)), Color.Black * 0.8f);
+				SB.Draw(Renderer.WhiteTexture, new Rectangle(0, (int)(Renderer.Height * (1f - vt)), Renderer.Width, (int)(Renderer.Height * vt)), Color.Black * 0.8f);
 				
 				var fnt = Game.Content.Load<SpriteFont>("Fonts/Normal");
-				SB.DrawString(fnt, World.levelMessage, new Vector2(0, (float)Renderer.Height * (1f - vt)), Color.White);
+				SB.DrawString(fnt, World.levelMessage, new Vector2(0, Renderer.Height * (1f - vt)), Color.White);
 				
 				Renderer.EndSpriteBatch();
 			}
@@ -359,7 +359,7 @@ namespace Portal_2D.States
 		public override void Update(GameTime gameTime)
 		{
 			var oldVL = visLerp;
-			visLerp = (float)MathHelper.Clamp(visLerp + gameTime.ElapsedSeconds() * (Active ? 2 : -2), 0, 1);
+			visLerp = MathHelper.Clamp(visLerp + gameTime.ElapsedSeconds() * (Active ? 2 : -2), 0, 1);
 			// Acts once, on the frame the fade first becomes full.
 			if (oldVL < 1 && visLerp >= 1) {
 				if(lastDirection == NavigationDirection.Forward) {
@@ -375,9 +375,8 @@ namespace Portal_2D.States
 
 		public override void Draw(GameTime gameTime)
 		{
-			float vt = visLerp;
 			var SB = Renderer.BeginSpriteBatch(BlendState.AlphaBlend);
-			SB.Draw(Renderer.WhiteTexture, new Rectangle(0, 0, Renderer.Width, Renderer.Height), Color.Black * vt);
+			SB.Draw(Renderer.WhiteTexture, new Rectangle(0, 0, Renderer.Width, Renderer.Height), Color.Black * visLerp);
 			Renderer.EndSpriteBatch();
 
 			base.Draw(gameTime);
@@ -427,16 +426,16 @@ namespace Portal_2D.States
 					var fnt = Game1.Game.Content.Load<SpriteFont>("Fonts/Normal");
 					int btnOver = -1;
 					var position = performance.Touches[0].Position;
-					float distSqr = 50;
+					float closest = 50;
 					for (int i = 0; i < buttons.Length; i++) {
 						var button = buttons[i];
 						var delta = position - button.Position;
 						// Picks the button whose text centre line is vertically nearest the tap,
 						// within 50 px, in a strip from 10 px left to 200 px right.
 						if (delta.X > -10 && delta.X < 200) {
-							var oppoDist = Math.Abs(delta.Y - fnt.LineSpacing / 2);
-							if (oppoDist < distSqr) {
-								distSqr = oppoDist;
+							var distance = Math.Abs(delta.Y - fnt.LineSpacing / 2);
+							if (distance < closest) {
+								closest = distance;
 								btnOver = i;
 							}
 						}
@@ -467,12 +466,10 @@ namespace Portal_2D.States
 		public void Draw(GameTime gameTime)
 		{
 			if (visLerp > 0) {
-				var G = Renderer.Game;
-
 				var SB = Renderer.BeginSpriteBatch();
 				SB.Draw(Renderer.WhiteTexture, new Rectangle(0, 0, Renderer.Width, Renderer.Height), Color.Black * (0.8f * visLerp));
 
-				var fnt = G.Content.Load<SpriteFont>("Fonts/Normal");
+				var fnt = Renderer.Game.Content.Load<SpriteFont>("Fonts/Normal");
 
 				SB.DrawString(fnt, "PAUSED", new Vector2(120, 155), Color.White);
 				for (int i = 0; i < buttons.Length; i++) {

@@ -179,14 +179,14 @@ namespace Portal_2D.States
                         return 0;
                     if (!PropertiesBarRect.Contains(performance.Touches[0].Position.ToPoint()))
                         return 0;
-                    if (performance.DragDistance.LengthSquared() >= (float)(16 * 16))
+                    if (performance.DragDistance.LengthSquared() >= 16 * 16)
                         return 0.1f;
                     return 1;
                 },
                 Perform = performance =>
                 {
                     // A drag past 16px cancels the tap, so the text prompts are not opened.
-                    if (performance.DragDistance.LengthSquared() > (float)(16 * 16))
+                    if (performance.DragDistance.LengthSquared() > 16 * 16)
                         performance.CancelGesture();
                 },
                 EndPerformance = performance =>

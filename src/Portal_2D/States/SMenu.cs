@@ -120,12 +120,12 @@ namespace Portal_2D.States
                 {
                     if (Level == null)
                         return;
-                    float winRatio = Renderer.Width;
-                    float lvlRatio = Renderer.Height;
+                    float width = Renderer.Width;
+                    float height = Renderer.Height;
 
                     Vector3 pos = new Vector3(
                         0f,
-                        Math.Max((float)Level.Width, (float)Level.Height / (lvlRatio / winRatio)) * 0.69f,
+                        Math.Max(Level.Width, Level.Height / (height / width)) * 0.69f,
                         0f);
                     camera.Translation = pos;
                     camera.Forward = new Vector3(0f, -1f, 0f);
@@ -189,7 +189,7 @@ namespace Portal_2D.States
             }
             else
             {
-                Dim = MathHelper.Clamp(Dim + (float)gameTime.ElapsedSeconds() * (OnFadeComplete != null ? 4 : -4), 0, 1);
+                Dim = MathHelper.Clamp(Dim + gameTime.ElapsedSeconds() * (OnFadeComplete != null ? 4 : -4), 0, 1);
             }
             if (Dim > 0f)
             {

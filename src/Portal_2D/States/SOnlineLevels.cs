@@ -26,7 +26,7 @@ namespace Portal_2D.States
         /// 1000 means the list may still grow; once a page fetch adds nothing, the list's real
         /// count is stored.
         /// </summary>
-        private int[] maxLevels = { 1000, 1000, 1000, 1000 }; // popular, newest, mine, desert island
+        private int[] maxLevels = { 1000, 1000, 1000, 1000 }; // popular, newest, mine, built-in
         private CamWorld camera;
         public override Camera Camera { get { return camera; } }
         private GUI_Pivot pivot;
@@ -58,7 +58,7 @@ namespace Portal_2D.States
                     }
             };
 
-            GUI_LevelSwipey desertIslandSwipey = new GUI_LevelSwipey();
+            GUI_LevelSwipey builtInSwipey = new GUI_LevelSwipey();
 
             Func<int, List<LevelDirectory.LevelEntry>, GUI_LevelSwipey> createSwipey = (listId, list) =>
                 {
@@ -126,7 +126,7 @@ namespace Portal_2D.States
                 createSwipey(0, LevelDirectory.PopularLevels),
                 createSwipey(1, LevelDirectory.NewestLevels),
                 createSwipey(2, LevelDirectory.MyLevels),
-                desertIslandSwipey
+                builtInSwipey
             };
 
             // Every carousel but the first starts with reduced animation.
@@ -158,27 +158,27 @@ namespace Portal_2D.States
             {
                 // Missing or unreadable settings fall back to level 1 unlocked and no continue
                 // target.
-                desertIslandSwipey.maxUnlocked = (int)IsolatedStorageSettings.ApplicationSettings["UnlockedLevel"];
+                builtInSwipey.maxUnlocked = (int)IsolatedStorageSettings.ApplicationSettings["UnlockedLevel"];
             }
             catch
             {
-                desertIslandSwipey.maxUnlocked = 1;
+                builtInSwipey.maxUnlocked = 1;
             }
             try
             {
-                desertIslandSwipey.targetCarouselItem = (int)IsolatedStorageSettings.ApplicationSettings["ContinueLevel"];
+                builtInSwipey.targetCarouselItem = (int)IsolatedStorageSettings.ApplicationSettings["ContinueLevel"];
             }
             catch { }
             // Trial mode unlocks at most 7 built-in levels.
             if (Microsoft.Xna.Framework.GamerServices.Guide.IsTrialMode)
             {
-                if (desertIslandSwipey.maxUnlocked > 7)
-                    desertIslandSwipey.maxUnlocked = 7;
+                if (builtInSwipey.maxUnlocked > 7)
+                    builtInSwipey.maxUnlocked = 7;
             }
             // Starts the carousel two levels short of the continue target so it scrolls into
             // place.
-            if (desertIslandSwipey.CurrentLevel < desertIslandSwipey.targetCarouselItem - 2)
-                desertIslandSwipey.CurrentLevel = desertIslandSwipey.targetCarouselItem - 2;
+            if (builtInSwipey.CurrentLevel < builtInSwipey.targetCarouselItem - 2)
+                builtInSwipey.CurrentLevel = builtInSwipey.targetCarouselItem - 2;
 
             AddGestures(pivot.Gestures);
             AddGestures(pivot_levels[pivot.CurrentPivot].Gestures);

@@ -122,10 +122,10 @@ namespace Portal_2D.States.GUI
         {
             get
             {
-                Viewport gpuFrameBuffer = Microsoft.Xna.Framework.Renderer.Viewport;
+                Viewport viewport = Microsoft.Xna.Framework.Renderer.Viewport;
                 return new Vector2(
-                    gpuFrameBuffer.Width / 800.0f,
-                    Renderer.Viewport.Height / 480.0f);
+                    viewport.Width / 800.0f,
+                    viewport.Height / 480.0f);
             }
         }
         public Rectangle ScaleRect(Rectangle rect)

@@ -36,7 +36,7 @@ namespace Portal_2D.States.GUI
 			{
 				Score = performance =>
 				{
-					return ScoreTap(performance) * 1;
+					return ScoreTap(performance);
 				},
 				BeginPerformance = performance =>
 				{
@@ -54,8 +54,8 @@ namespace Portal_2D.States.GUI
 						velocityY = 0;
 
 					// Without a frame time the speed is assumed at 60 frames per second.
-					float pv = (performance.LastFrameDeltaTime > 0 ? speed / performance.LastFrameDeltaTime : speed * 60.0f);
-					velocityY = velocityY + (pv - velocityY) * 0.5f;						
+					float touchVelocity = (performance.LastFrameDeltaTime > 0 ? speed / performance.LastFrameDeltaTime : speed * 60.0f);
+					velocityY = velocityY + (touchVelocity - velocityY) * 0.5f;						
 				},
 				EndPerformance = performance =>
 				{
@@ -181,9 +181,9 @@ namespace Portal_2D.States.GUI
 
 				sb.Draw(tex, new Rectangle((int)(iconCorner.X), (int)(iconCorner.Y), IconSize, IconSize), texRect, tintCol);
 				
-				float tsz = font.MeasureString(text).X;
+				float textWidth = font.MeasureString(text).X;
 				
-				sb.DrawString(font, text, iconCorner + new Vector2(IconSize / 2 - tsz / 2, IconSize), isSelected ? Color.Orange : Color.White);
+				sb.DrawString(font, text, iconCorner + new Vector2(IconSize / 2 - textWidth / 2, IconSize), isSelected ? Color.Orange : Color.White);
 
 				iconCorner.X += IconSize + IconPadding;
 				

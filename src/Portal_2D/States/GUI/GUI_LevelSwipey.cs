@@ -226,9 +226,7 @@ namespace Portal_2D.States.GUI
 				// Level 0 and levels at or past MaxLevel are never loaded.
 				if (prevCurNext[index] == null && j > 0 && j < MaxLevel)
 				{
-					World w = null;
-
-					w = new World();
+					World w = new World();
 
 					if (LevelProvider != null)
 						w.LevelProvider = LevelProvider;
@@ -285,20 +283,20 @@ namespace Portal_2D.States.GUI
 			if (Single.IsNaN(_currentLevel))
 				CurrentLevel = 1;
 
-			float deSeconds = gameTime.ElapsedSeconds();
+			float elapsed = gameTime.ElapsedSeconds();
 
 			if (targetCarouselItem < 1)
-				targetCarouselItem = TendToZero(targetCarouselItem-1, 2, deSeconds * 6) + 1;
+				targetCarouselItem = TendToZero(targetCarouselItem-1, 2, elapsed * 6) + 1;
 
 			int maxAllowed = Math.Min(MaxLevel - 1, maxUnlocked);
 
 			if (targetCarouselItem > maxAllowed)
-				targetCarouselItem = TendToZero(targetCarouselItem - maxAllowed, 2, deSeconds * 6) + maxAllowed;
+				targetCarouselItem = TendToZero(targetCarouselItem - maxAllowed, 2, elapsed * 6) + maxAllowed;
 
 			if (!float.IsNaN(targetCarouselItem))
 			{
 				float dif = CurrentLevel - targetCarouselItem;
-				dif = TendToZero(dif, 2, deSeconds * 3);
+				dif = TendToZero(dif, 2, elapsed * 3);
 				CurrentLevel = targetCarouselItem + dif;
 			}
 

@@ -220,7 +220,7 @@ namespace Portal_2D.States.GUI
 				// from the last tab to the first.
 				fromCent -= (float)(Math.Round(fromCent / Pivots.Count) * Pivots.Count);
 
-				float hlDist = (float)(1 - MathHelper.SmoothStep(0, 1, Math.Abs(fromCent)));
+				float hlDist = 1 - MathHelper.SmoothStep(0, 1, Math.Abs(fromCent));
 
 				spriteBatch.DrawString(normalFont, pivot.Name, textPos, Color.Lerp(Color.White * 0.3f, Color.White, hlDist), -MathHelper.PiOver2, new Vector2(0, normalFont.LineSpacing / 2), 1.3f, SpriteEffects.None, 0);
 				textPos.Y -= size;

@@ -28,12 +28,12 @@ namespace Portal_2D.States.GUI.Targets
             if (Expression == null)
                 return;
 
-            float exression = Expression.Calculate(gameInterface);
+            float value = Expression.Calculate(gameInterface);
 
             // Writes to the interface's property named by Attribute, not to the source set above.
             var prop = gameInterface.GetProperty(Attribute);
             if (prop != null)
-                prop.Value.SetValue(exression);
+                prop.Value.SetValue(value);
         }
     }
 }
